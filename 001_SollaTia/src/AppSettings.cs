@@ -9,7 +9,6 @@ using SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.Update;
 using SollaTia.ZaltaVan;
-using SollaTia.WireSockAPI;
 using WireSockGrpcAPI;
 
 namespace SollaTia

@@ -22,6 +22,34 @@ namespace SollaTia
         public string Culture { get; set; }
         
         public bool SkipElevation { get; }
+
+        /// <summary>
+        /// Switches, case-insensitive, with "/" or "-": autoconnect, donotminimize, skipelevation
+        /// and culture:NAME (for example /culture:de-DE). Without a culture switch the given
+        /// default stays. Unknown arguments are ignored.
+        /// </summary>
+        public static WireSockAppManagerStartupArgs Parse(string[] args, string defaultCulture)
+        {
+            bool autoConnect = false, doNotMinimize = false, skipElevation = false;
+            var culture = defaultCulture;
+            foreach (var arg in args)
+            {
+                var option = arg.TrimStart('/', '-').ToLowerInvariant();
+                switch (option)
+                {
+                    case "autoconnect": autoConnect = true; break;
+                    case "donotminimize": doNotMinimize = true; break;
+                    case "skipelevation": skipElevation = true; break;
+                    default:
+                        if (option.StartsWith("culture:"))
+                        {
+                            culture = arg.Substring(arg.IndexOf(':') + 1);
+                        }
+                        break;
+                }
+            }
+            return new WireSockAppManagerStartupArgs(autoConnect, doNotMinimize, culture, skipElevation);
+        }
     }
 
 }

@@ -7,7 +7,6 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs.Controls;
 using SollaTia.Dialogs;
 using SollaTia.Logger.CommonLoggers;
-using SollaTia.Logger.Extensions;
 using SollaTia.Properties;
 
 namespace SollaTia.Common

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using SollaTia.Logger.CommonLoggers;
-using WireSockLib.Native;
+using WireSock.Core.Native;
 
 namespace SollaTia.CrashDump;
 

@@ -6,9 +6,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using SollaTia.Common;
-using WireSockLib;
-using WireSockLib.Extensions;
-using WireSockLib.Native;
+using WireSock.Core;
+using WireSock.Core.Extensions;
+using WireSock.Core.Native;
 
 namespace SollaTia.Pages
 {
@@ -1833,7 +1833,7 @@ namespace SollaTia.Pages
                     {
                         // At least one entry is required, and each entry must be an IP address or
                         // a subnet.
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_localAddress, IpHelper.IsValidSubnetOrSingleIpAddress) || string.IsNullOrWhiteSpace(_localAddress))
+                        if (!WireSockProfile.ValidateAddresses(_localAddress, IpHelper.IsValidSubnetOrSingleIpAddress) || string.IsNullOrWhiteSpace(_localAddress))
                         {
                             msg = Properties.Resources.xstrErrorAddressFormat;
                             _uError |= WireSockProfileValidity.LocalAddressNotValid;
@@ -1850,7 +1850,7 @@ namespace SollaTia.Pages
                     {
                         // Blank DNS is left to ValidateAddresses. Any entries present must be
                         // plain IP addresses.
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_dns, IpHelper.IsValidIpAddress))
+                        if (!WireSockProfile.ValidateAddresses(_dns, IpHelper.IsValidIpAddress))
                         {
                             msg = Properties.Resources.xstrErrorAddressFormat;
                             _uError |= WireSockProfileValidity.DnsNotValid;
@@ -1866,7 +1866,7 @@ namespace SollaTia.Pages
                 case "Mtu":
                     {
                         // MTU must be an integer from 576 to 65535 inclusive.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_mtu, 576, 65535))
+                        if (!WireSockProfile.ValidateInt(_mtu, 576, 65535))
                         {
                             msg = Properties.Resources.xstrErrorMTUFormat;
                             _uError |= WireSockProfileValidity.MtuNotValid;
@@ -1883,7 +1883,7 @@ namespace SollaTia.Pages
                     {
                         // The private key is mandatory, so whitespace is rejected even if
                         // ValidateKey accepts it.
-                        if (!WireSockLib.WireSockProfile.ValidateKey(_privateKey) || string.IsNullOrWhiteSpace(_privateKey))
+                        if (!WireSockProfile.ValidateKey(_privateKey) || string.IsNullOrWhiteSpace(_privateKey))
                         {
                             msg = Properties.Resources.xstrErrorKeyFormat;
                             _uError |= WireSockProfileValidity.PrivateKeyNotValid;
@@ -1900,7 +1900,7 @@ namespace SollaTia.Pages
                     {
                         // Listen port must be 1 to 65535. Zero is not accepted here, unlike
                         // PersistentKeepAlive.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_listenPort, 1, 65535))
+                        if (!WireSockProfile.ValidateInt(_listenPort, 1, 65535))
                         {
                             msg = Properties.Resources.xstrErrorListenPortFormat;
                             _uError |= WireSockProfileValidity.ListenPortNotValid;
@@ -1935,7 +1935,7 @@ namespace SollaTia.Pages
                     {
                         // The endpoint is mandatory and checked with IsValidAddress, the same
                         // check used for the Socks5 proxy.
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_endpoint, IpHelper.IsValidAddress) || string.IsNullOrWhiteSpace(_endpoint))
+                        if (!WireSockProfile.ValidateAddresses(_endpoint, IpHelper.IsValidAddress) || string.IsNullOrWhiteSpace(_endpoint))
                         {
                             msg = Properties.Resources.xstrErrorEndpointFormat;
                             _uError |= WireSockProfileValidity.EndpointNotValid;
@@ -1951,7 +1951,7 @@ namespace SollaTia.Pages
                 case "PersistentKeepAlive":
                     {
                         // Keepalive is 0 to 65535.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_persistentKeepAlive, 0, 65535))
+                        if (!WireSockProfile.ValidateInt(_persistentKeepAlive, 0, 65535))
                         {
                             msg = Properties.Resources.xstrErrorPersistentKeepAliveFormat;
                             _uError |= WireSockProfileValidity.PersistentKeepAliveNotValid;
@@ -1966,7 +1966,7 @@ namespace SollaTia.Pages
                     }
                 case "PublicKey":
                     {
-                        if (!WireSockLib.WireSockProfile.ValidateKey(_publicKey) || string.IsNullOrWhiteSpace(_publicKey))
+                        if (!WireSockProfile.ValidateKey(_publicKey) || string.IsNullOrWhiteSpace(_publicKey))
                         {
                             msg = Properties.Resources.xstrErrorKeyFormat;
                             _uError |= WireSockProfileValidity.PublicKeyNotValid;
@@ -1983,7 +1983,7 @@ namespace SollaTia.Pages
                     {
                         // The preshared key is optional. The only blank-value check is what
                         // ValidateKey itself does.
-                        if (!WireSockLib.WireSockProfile.ValidateKey(_presharedKey))
+                        if (!WireSockProfile.ValidateKey(_presharedKey))
                         {
                             msg = Properties.Resources.xstrErrorKeyFormatOptional;
                             _uError |= WireSockProfileValidity.PresharedKeyNotValid;
@@ -2017,7 +2017,7 @@ namespace SollaTia.Pages
                         // bit.
                         this.CanSave = true;
 
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_allowedIP, IpHelper.IsValidSubnetOrSingleIpAddress))
+                        if (!WireSockProfile.ValidateAddresses(_allowedIP, IpHelper.IsValidSubnetOrSingleIpAddress))
                         {
                             msg = Properties.Resources.xstrErrorIPFormat;
                             this.IsAddAllowedIpEnabled = false;
@@ -2034,7 +2034,7 @@ namespace SollaTia.Pages
                     {
                         // Format errors in the excluded-address entry only disable the add button.
                         // They never block saving.
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_disallowedIP, IpHelper.IsValidSubnetOrSingleIpAddress))
+                        if (!WireSockProfile.ValidateAddresses(_disallowedIP, IpHelper.IsValidSubnetOrSingleIpAddress))
                         {
                             msg = Properties.Resources.xstrErrorIPFormat;
                             this.IsAddDisallowedIpEnabled = false;
@@ -2051,7 +2051,7 @@ namespace SollaTia.Pages
                     {
                         // Application entries follow the same pattern: an invalid or blank entry
                         // disables its add button without setting an error bit.
-                        if (!WireSockLib.WireSockProfile.ValidateAppFilter(_allowedApp))
+                        if (!WireSockProfile.ValidateAppFilter(_allowedApp))
                         {
                             msg = Properties.Resources.xstrErrorApplicationFormat;
                             this.IsAllowedAppAddEnabled = false;
@@ -2064,7 +2064,7 @@ namespace SollaTia.Pages
                     }
                 case "DisallowedApp":
                     {
-                        if (!WireSockLib.WireSockProfile.ValidateAppFilter(_disallowedApp))
+                        if (!WireSockProfile.ValidateAppFilter(_disallowedApp))
                         {
                             msg = Properties.Resources.xstrErrorApplicationFormat;
                             this.IsDisallowedAppAddEnabled = false;
@@ -2102,7 +2102,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_socks5Proxy, IpHelper.IsValidAddress))
+                        if (!WireSockProfile.ValidateAddresses(_socks5Proxy, IpHelper.IsValidAddress))
                         {
                             msg = Properties.Resources.xstrErrorSocks5ProxyFormat;
                             _uError |= WireSockProfileValidity.Socks5ProxyNotValid;
@@ -2132,7 +2132,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateAddresses(_socks5Proxy, IpHelper.IsValidAddress))
+                        if (!WireSockProfile.ValidateAddresses(_socks5Proxy, IpHelper.IsValidAddress))
                         {
                             msg = Properties.Resources.xstrErrorSocks5ProxyFormat;
                             _uError |= WireSockProfileValidity.Socks5ProxyNotValid;
@@ -2148,7 +2148,7 @@ namespace SollaTia.Pages
                 case "Jc":
                     {
                         // Jc, the junk packet count, must be 0 to 128.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_jc, 0, 128))
+                        if (!WireSockProfile.ValidateInt(_jc, 0, 128))
                         {
                             msg = Properties.Resources.xstrErrorJc;
                             _uError |= WireSockProfileValidity.JcNotValid;
@@ -2165,7 +2165,7 @@ namespace SollaTia.Pages
                     {
                         // Jmin and Jmax are each limited to 0 to 1280. No ordering between them is
                         // checked.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_jmin, 0, 1280) /* source may differ, but it should be around MTU*/)
+                        if (!WireSockProfile.ValidateInt(_jmin, 0, 1280) /* source may differ, but it should be around MTU*/)
                         {
                             msg = Properties.Resources.xstrErrorJmin;
                             _uError |= WireSockProfileValidity.JminNotValid;
@@ -2180,7 +2180,7 @@ namespace SollaTia.Pages
                     }
                 case "Jmax":
                     {
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_jmax, 0, 1280) /* source may differ, but it should be around MTU*/)
+                        if (!WireSockProfile.ValidateInt(_jmax, 0, 1280) /* source may differ, but it should be around MTU*/)
                         {
                             msg = Properties.Resources.xstrErrorJmax;
                             _uError |= WireSockProfileValidity.JmaxNotValid;
@@ -2196,7 +2196,7 @@ namespace SollaTia.Pages
                 case "Jd":
                     {
                         // Jd must be 0 to 200.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_jd, 0, 200))
+                        if (!WireSockProfile.ValidateInt(_jd, 0, 200))
                         {
                             msg = Properties.Resources.xstrErrorJd;
                             _uError |= WireSockProfileValidity.JdNotValid;
@@ -2226,7 +2226,7 @@ namespace SollaTia.Pages
                         }
 
                         // S1 and S2 accept 0 to 1280.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_s1, 0, 1280) /* source may differ, but it should be around MTU*/)
+                        if (!WireSockProfile.ValidateInt(_s1, 0, 1280) /* source may differ, but it should be around MTU*/)
                         {
                             msg = Properties.Resources.xstrErrorS1;
                             _uError |= WireSockProfileValidity.S1NotValid;
@@ -2253,7 +2253,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_s2, 0, 1280) /* source may differ, but it should be around MTU*/)
+                        if (!WireSockProfile.ValidateInt(_s2, 0, 1280) /* source may differ, but it should be around MTU*/)
                         {
                             msg = Properties.Resources.xstrErrorS2;
                             _uError |= WireSockProfileValidity.S2NotValid;
@@ -2284,7 +2284,7 @@ namespace SollaTia.Pages
                         // Leading '0' and 'x' characters are stripped, then the rest is parsed as
                         // hex up to uint.MaxValue. For example, "0x00FF" becomes "FF", which is
                         // 255.
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_h1?.TrimStart(new char[] { '0', 'x' }),
+                        if (!WireSockProfile.ValidateInt(_h1?.TrimStart(new char[] { '0', 'x' }),
                             0, uint.MaxValue, NumberStyles.Integer | NumberStyles.AllowHexSpecifier))
                         {
                             msg = Properties.Resources.xstrErrorH1;
@@ -2312,7 +2312,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_h2?.TrimStart(new char[] { '0', 'x' }),
+                        if (!WireSockProfile.ValidateInt(_h2?.TrimStart(new char[] { '0', 'x' }),
                             0, uint.MaxValue, NumberStyles.Integer | NumberStyles.AllowHexSpecifier))
                         {
                             msg = Properties.Resources.xstrErrorH2;
@@ -2340,7 +2340,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_h3?.TrimStart(new char[] { '0', 'x' }),
+                        if (!WireSockProfile.ValidateInt(_h3?.TrimStart(new char[] { '0', 'x' }),
                             0, uint.MaxValue, NumberStyles.Integer | NumberStyles.AllowHexSpecifier))
                         {
                             msg = Properties.Resources.xstrErrorH3;
@@ -2368,7 +2368,7 @@ namespace SollaTia.Pages
                             }
                         }
 
-                        if (!WireSockLib.WireSockProfile.ValidateInt(_h4?.TrimStart(new char[] { '0', 'x' }),
+                        if (!WireSockProfile.ValidateInt(_h4?.TrimStart(new char[] { '0', 'x' }),
                             0, uint.MaxValue, NumberStyles.Integer | NumberStyles.AllowHexSpecifier))
                         {
                             msg = Properties.Resources.xstrErrorH4;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SollaTia.Extensions;
 using SollaTia.ViewModel;
-using SollaTia.ViewModel.Settings;
 
 namespace SollaTia.Pages
 {

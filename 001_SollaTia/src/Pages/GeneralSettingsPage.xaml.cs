@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using SollaTia.ViewModel;
-using SollaTia.ViewModel.Settings;
 
 namespace SollaTia.Pages
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using SollaTia.ViewModel;
-using SollaTia.ViewModel.Settings;
 
 namespace SollaTia.Pages
 {

@@ -4,9 +4,9 @@ namespace SollaTia.Sentry;
 
 using System;
 using System.IO;
-using global::ZaltaVan.Core.Native;
+using global::WireSock.Core.Native;
 using global::Sentry;
-using global::ZaltaVan.Core.Sentry;
+using global::WireSock.Core.Sentry;
 using SollaTia.Logger.CommonLoggers;
 
 public static class SentrySupport {

@@ -7,10 +7,10 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using ZaltaVan.Core.Native;
+using WireSock.Core.Native;
 using SollaTia.Logger;
 using SollaTia.Update.HttpProgress;
-using static SollaTia.Logger.CommonLoggers;
+using SollaTia.Logger.CommonLoggers;
 
 namespace SollaTia.Update
 {

@@ -11,7 +11,6 @@ using SollaTia.Common;
 using System.Net.Http;
 using SollaTia.Feedback;
 using SollaTia.Logger;
-using SollaTia.Network;
 using SollaTia.Properties;
 
 public class FeedbackManagerViewModel : MyNotifyPropertyChanged

@@ -10,4 +10,16 @@ namespace SollaTia.ZaltaVan
         Reload,
         ResetLock
     }
+
+    /// <summary>
+    /// A queued command for the RPC worker; CommandProcessed, when set, is signalled once the
+    /// worker has run it.
+    /// </summary>
+    internal struct AsyncCommandStruct(AsyncCommand commandId, string argument1, string argument2)
+    {
+        public AsyncCommand CommandID { get; } = commandId;
+        public string Argument1 { get; } = argument1;
+        public string Argument2 { get; } = argument2;
+        public System.Threading.EventWaitHandle CommandProcessed { get; set; }
+    }
 }

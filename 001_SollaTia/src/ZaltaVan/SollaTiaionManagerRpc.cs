@@ -3,8 +3,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using ZaltaVan.Core;
-using ZaltaVan.Core.WgBoosterDll;
+using WireSock.Core;
+using WireSock.Core.WgBoosterDll;
 using SollaTia.Events;
 
 namespace SollaTia.ZaltaVan;
@@ -31,24 +31,25 @@ public class ConnectionInformation(string ip, string country, string countryCode
     public string City { get; } = city;
 }
 
-internal class SollaTiaionManagerRpc : IDisposable
+public class SollaTiaionManagerRpc : IDisposable
 {
     public WSTunnelConnectionState ConnectionState => _connectionState;
-    public ZaltaVanStatistics TunnelStatistics => _tunnelStatistics;
+    public WireSockStatistics TunnelStatistics => _tunnelStatistics;
 
     public bool VirtualAdapterMode { get; set; }
 
     public ConnectionInformation ConnectionInfo { get; private set; }
     public bool Connected => _connectionState == WSTunnelConnectionState.Connected;
-    public DateTime ConnectionTimestamp { get; set; } = DateTime.MinValue;
+    public DateTime? ConnectionTimestamp { get; set; }
     public int LastError { get; set; }
     public WgbTunnelEventType? CurrentTunnelEventType { get; set; }
 
     public event SollaTiaionEventHandler OnConnectionEvent;
-    public event ZaltaVanServiceEventHandler OnServiceConnectionEvent;
+    public event WireSockServiceEventHandler OnServiceConnectionEvent;
     public event ConnectionInformationEventHandler OnConnectionInformationEvent;
 
     public string ProfileName => _profileName;
+    public WireSockProfile ActiveProfile { get; set; }
     public bool IsNetworkLockActive { get; private set; }
 
     /// <summary>
@@ -59,13 +60,13 @@ internal class SollaTiaionManagerRpc : IDisposable
     readonly CancellationTokenSource _workerCts = new();
 
     readonly ConcurrentQueue<AsyncCommandStruct> _asyncCommands = new();
-    readonly ZaltaVanStatistics _tunnelStatistics = new();
+    readonly WireSockStatistics _tunnelStatistics = new();
 
     public SollaTiaionManagerRpc()
     {
         _connectionState = WSTunnelConnectionState.Disconnected;
 
-        _zaltaVanRpcClient = ZaltaVanAppManager.Current.RpcVpnClient;
+        _zaltaVanRpcClient = WireSockAppManager.Current.RpcVpnClient;
         // The worker starts in the constructor, so the hello handshake begins as soon as the
         // object is created.
         _workerTask = Task.Run((() => ConnectionThreadAsync(_workerCts.Token)));
@@ -114,7 +115,7 @@ internal class SollaTiaionManagerRpc : IDisposable
         }
     }
 
-    public void ReloadConfig()
+    public void ReloadVpnServiceConfig()
     {
         lock (this)
         {
@@ -151,7 +152,7 @@ internal class SollaTiaionManagerRpc : IDisposable
                     //
                     // Say hello to the Service 
                     //
-                    ZaltaVanGrpcAPI.RpcServerHelloResponse helloResponse = null;
+                    WireSockGrpcAPI.RpcServerHelloResponse helloResponse = null;
 
                     bConnectionInformationAvailable = false;
 
@@ -163,7 +164,7 @@ internal class SollaTiaionManagerRpc : IDisposable
 
                         // A service that answers with a different protocol version is treated as
                         // unreachable, and the handshake is retried on every pass.
-                        if (helloResponse?.ProtocolVersion == ZaltaVanGrpcAPI.ProtocolVersion.ProtocolCurrent)
+                        if (helloResponse?.ProtocolVersion == WireSockGrpcAPI.ProtocolVersion.ProtocolCurrent)
                         {
                             ServiceConnected = true;
 
@@ -307,7 +308,7 @@ internal class SollaTiaionManagerRpc : IDisposable
 
                 try
                 {
-                    ZaltaVanGrpcAPI.RpcGetConnectionStatusResponse status = await _zaltaVanRpcClient.GetStatusAsync(string.Empty).ConfigureAwait(false);
+                    WireSockGrpcAPI.RpcGetConnectionStatusResponse status = await _zaltaVanRpcClient.GetStatusAsync(string.Empty).ConfigureAwait(false);
 
                     //
                     // Get Connection State
@@ -403,7 +404,7 @@ internal class SollaTiaionManagerRpc : IDisposable
                     switch (currentState)
                     {
                         case WSTunnelConnectionState.Connecting:
-                            ConnectionTimestamp = DateTime.MinValue;
+                            ConnectionTimestamp = null;
                             ConnectionInfo = null;
                             // Storing Failed while the service reports Connecting leaves the two
                             // different, so the next poll runs this switch again with prevState
@@ -417,13 +418,13 @@ internal class SollaTiaionManagerRpc : IDisposable
                             NotifyConnectionEvent(this, prevState, currentState);
                             break;
                         case WSTunnelConnectionState.Failed:
-                            ConnectionTimestamp = DateTime.MinValue;
+                            ConnectionTimestamp = null;
                             bConnectionInformationAvailable = false;
                             ConnectionInfo = null;
                             NotifyConnectionEvent(this, prevState, currentState);
                             break;
                         case WSTunnelConnectionState.Waiting:
-                            ConnectionTimestamp = DateTime.MinValue;
+                            ConnectionTimestamp = null;
                             NotifyConnectionEvent(this, prevState, currentState);
                             // The profile is cleared after the notification is queued, so a later
                             // Connect or status poll can pick the next profile.
@@ -431,14 +432,14 @@ internal class SollaTiaionManagerRpc : IDisposable
                             ConnectionInfo = null;
                             break;
                         case WSTunnelConnectionState.Disconnected:
-                            ConnectionTimestamp = DateTime.MinValue;
+                            ConnectionTimestamp = null;
                             NotifyConnectionEvent(this, prevState, currentState);
                             _profileName = null;
                             bConnectionInformationAvailable = false;
                             ConnectionInfo = null;
                             break;
                         case WSTunnelConnectionState.Stopped:
-                            ConnectionTimestamp = DateTime.MinValue;
+                            ConnectionTimestamp = null;
                             NotifyConnectionEvent(this, prevState, currentState);
                             _profileName = null;
                             bConnectionInformationAvailable = false;
@@ -515,7 +516,7 @@ internal class SollaTiaionManagerRpc : IDisposable
                 if (!_disposed)
                 {
                     OnServiceConnectionEvent?.Invoke(
-                        new Events.ZaltaVanServiceEventArgs(isServiceConnected, tunnelConnectionState,
+                        new Events.WireSockServiceEventArgs(isServiceConnected, tunnelConnectionState,
                             ProhibitProfileReading, ProhibitProfileSaving, ProhibitProfileListing,
                             ProhibitProfileImport, ProhibitProfileExport, ProhibitConnectDisconnect,
                             ProhibitProfileDeletion, ProhibitProfileDuplication, ProhibitProfileRenaming));
@@ -548,7 +549,7 @@ internal class SollaTiaionManagerRpc : IDisposable
         // check above.
         _disposed = true;
 
-        ZaltaVanRpcClient rpcClientToDispose = null;
+        WireSockRpcClient rpcClientToDispose = null;
         lock (this)
         {
             if (disposing)
@@ -584,7 +585,7 @@ internal class SollaTiaionManagerRpc : IDisposable
 
     private WSTunnelConnectionState _connectionState;
 
-    private readonly ZaltaVanRpcClient _zaltaVanRpcClient;
+    private readonly WireSockRpcClient _zaltaVanRpcClient;
 
     private Task _workerTask;
     private string _profileName;

@@ -5,7 +5,7 @@ namespace SollaTia.ZaltaVan;
 /// <summary>
 /// Byte counters are ulong to hold totals past 4 GiB.
 /// </summary>
-public class ZaltaVanStatistics
+public class WireSockStatistics
 {
     public ulong tx_bytes;
     public ulong rx_bytes;

@@ -1,0 +1,8 @@
+namespace SollaTia.Controls.SwitcherControl
+{
+    public enum SwitcherState
+    {
+        Off,
+        On
+    }
+}

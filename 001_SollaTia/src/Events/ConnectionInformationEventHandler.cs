@@ -1,0 +1,4 @@
+namespace SollaTia.Events
+{
+    public delegate void ConnectionInformationEventHandler(object sender, ConnectionInformationEventArgs e);
+}

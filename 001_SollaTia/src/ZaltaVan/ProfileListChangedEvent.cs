@@ -1,0 +1,4 @@
+namespace SollaTia.ZaltaVan
+{
+    public delegate void ProfileListChangedEvent();
+}
