@@ -5,7 +5,7 @@ using Google.Protobuf.WellKnownTypes;
 using WireSock.Core.Native;
 using SollaTia.Autorun;
 using SollaTia.Events;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.Update;
 using SollaTia.ZaltaVan;

@@ -12,7 +12,7 @@ using System.Windows.Threading;
 namespace SollaTia
 {
     using System.ComponentModel;
-    using SollaTia.Logger.CommonLoggers;
+    using static SollaTia.Logger.CommonLoggers;
     using WireSock.Core.Sentry;
 
     /// <summary>

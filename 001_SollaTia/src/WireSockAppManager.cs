@@ -7,7 +7,7 @@ using WireSock.Core.Native;
 using SollaTia.ACL;
 using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
 

@@ -2,20 +2,24 @@
 
 namespace WireSock.Core;
 
-/// <summary>Connection state shown by the client's views.</summary>
+/// <summary>
+/// Connection state shown by the client's views. The main window names the states Creating,
+/// Destroying, Destroyed and Failed; the profile and settings views name the same states
+/// Connecting, Disconnecting, Null and Disconnected (or Error), so those names are aliases.
+/// </summary>
 public enum SollaTiaionState
 {
-    Null,
+    Destroyed,
+    Null = Destroyed,
     Creating,
-    Connecting,
+    Connecting = Creating,
     Connected,
     Destroying,
-    Destroyed,
-    Disconnecting,
-    Disconnected,
+    Disconnecting = Destroying,
     Failed,
-    Backoff,
-    Error
+    Disconnected = Failed,
+    Error = Failed,
+    Backoff
 }
 
 /// <summary>Connection state as the service sends it over the wire (0 to 6 in this order).</summary>

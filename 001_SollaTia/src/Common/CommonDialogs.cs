@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs.Controls;
 using SollaTia.Dialogs;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 
 namespace SollaTia.Common

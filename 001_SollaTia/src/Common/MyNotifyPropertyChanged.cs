@@ -9,7 +9,7 @@ namespace SollaTia.Common
     {
         #region Events
         public event PropertyChangedEventHandler PropertyChanged;
-        protected void NotifyPropertyChanged(string name)
+        protected void NotifyPropertyChanged([CallerMemberName] string name = null)
         {
             // Copying the delegate first keeps the null check and the call on the same subscriber
             // list even if handlers change meanwhile.

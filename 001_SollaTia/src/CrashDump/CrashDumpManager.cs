@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 using WireSock.Core.Native;
 
 namespace SollaTia.CrashDump;

@@ -96,7 +96,7 @@ namespace SollaTia.Licensing
                         ? $"Perpetual, Updates entitlement: prohibited"
                         : todayUtc <= end.Value
                             ? $"Perpetual, Updates active until {end}"
-                            : $"Perpetua, Updates expired on {end}",
+                            : $"Perpetual, Updates expired on {end}",
                 LicenseKind.Subscription =>
                     end is null
                         ? "Subscription, Validity: unknown"

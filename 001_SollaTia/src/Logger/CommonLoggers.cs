@@ -4,10 +4,10 @@ using NLog.Config;
 using NLog.Targets;
 using WireSock.Core.Native;
 
-// CommonLoggers is a namespace here: files import it with "using SollaTia.Logger.CommonLoggers;"
-// and others name "CommonLoggers.AppLogger" under "using SollaTia.Logger;".
-namespace SollaTia.Logger.CommonLoggers
+namespace SollaTia.Logger
 {
+    public static class CommonLoggers
+    {
     /// <summary>
     /// The client's log, written to logs\client.log under the application data folder, which the
     /// feedback archive collects.
@@ -38,4 +38,5 @@ namespace SollaTia.Logger.CommonLoggers
         public static void Error(string message) => Log.Error(message);
         public static void Error(Exception ex, string message) => Log.Error(ex, message);
     }
+}
 }

@@ -7,7 +7,7 @@ using System.IO;
 using global::WireSock.Core.Native;
 using global::Sentry;
 using global::WireSock.Core.Sentry;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 
 public static class SentrySupport {
     private static bool _isSentryInitialized;

@@ -10,7 +10,7 @@ using System.Web;
 using WireSock.Core.Native;
 using SollaTia.Logger;
 using SollaTia.Update.HttpProgress;
-using SollaTia.Logger.CommonLoggers;
+using static SollaTia.Logger.CommonLoggers;
 
 namespace SollaTia.Update
 {

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using WireSock.Core;
 using WireSock.Core.WgBoosterDll;
 using WireSock.Core.Native;
+using SollaTia.ZaltaVan;
 using SollaTia.Common;
 using SollaTia.Controls.SwitcherControl;
 using SollaTia.Events;
