@@ -26,6 +26,7 @@ public sealed class FeedbackBuilder
         _folder = folder;
         _outbox = outbox;
         _log = log;
+        Directory.CreateDirectory(folder);
     }
 
     private string ArchivePath => Path.Combine(_folder, "feedback.zip");
@@ -119,7 +120,6 @@ public sealed class FeedbackBuilder
     {
         try
         {
-            Directory.CreateDirectory(_folder);
             var files = folders
                 .SelectMany(folder => Directory.EnumerateFiles(folder.Path, "*", SearchOption.AllDirectories)
                     .Select(file => (Entry: folder.Entry + "/" + Path.GetRelativePath(folder.Path, file).Replace('\\', '/'), File: file)))

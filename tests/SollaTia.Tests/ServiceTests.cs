@@ -1,0 +1,205 @@
+using System.IO.Compression;
+using Google.Protobuf.WellKnownTypes;
+using Microsoft.AspNetCore.Builder;
+using SollaTia.ZaltaVan;
+using WireSock.Core;
+using WireSockGrpcAPI;
+using Xunit;
+using ZaltaVan.Engine;
+
+namespace SollaTia.Tests;
+
+/// <summary>
+/// The real service, started in-process on its real pipe names with its data folder in a new
+/// temporary folder.
+/// </summary>
+public sealed class ServiceFixture : IAsyncLifetime
+{
+    private WebApplication _app;
+
+    public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "SollaTia.ServiceTests." + Guid.NewGuid().ToString("N"));
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable(VpnEngine.DataFolderVariable, DataFolder);
+        _app = Program.CreateApp([]);
+        await _app.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        Environment.SetEnvironmentVariable(VpnEngine.DataFolderVariable, null);
+        Directory.Delete(DataFolder, true);
+    }
+}
+
+/// <summary>
+/// One collection: the tests share the service and its fixed pipe names, so none runs beside
+/// another.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class ServiceTestCollection : ICollectionFixture<ServiceFixture>
+{
+    public const string Name = "Service";
+}
+
+[Collection(ServiceTestCollection.Name)]
+public sealed class ServiceTests(ServiceFixture service)
+{
+    private const string ValidProfile =
+        "[Interface]\nPrivateKey = 8DSuGHpT7Mlgq1YBQVrT4wDTM8FivrrT27CDUbVtG1M=\nAddress = 10.8.0.2/32\n\n" +
+        "[Peer]\nPublicKey = m0aFdDmSQm9iuUvPY2XxRZ+7qdlzMfKi6NzqgLUr0BU=\nEndpoint = vpn.example.com:51820\nAllowedIPs = 0.0.0.0/0\n";
+
+    [Fact]
+    public async Task ConnectReachesConnectedAndDisconnectReachesDisconnected()
+    {
+        using var appClient = new WireSockRpcAppClient();
+        using var client = new WireSockRpcClient();
+        appClient.ImportProfile("office", ValidProfile);
+
+        Assert.Equal(ProtocolVersion.ProtocolCurrent, (await client.HelloAsync()).ProtocolVersion);
+        await client.ConnectAsync("office");
+        var connected = await WaitForState(client, WSTunnelConnectionState.Connected);
+        Assert.Equal("office", connected.Profile);
+        Assert.Equal(-1, connected.TunnelEvent);
+        Assert.NotNull(connected.ConnectionStatistics.ConnectionTime);
+
+        await client.DisconnectAsync("office");
+        await WaitForState(client, WSTunnelConnectionState.Disconnected);
+    }
+
+    [Fact]
+    public async Task BrokenProfileFailsWithAnErrorThatTheLogTells()
+    {
+        using var appClient = new WireSockRpcAppClient();
+        using var client = new WireSockRpcClient();
+        appClient.ImportProfile("broken", "[Interface]\nAddress = 10.8.0.3/32\n");
+
+        await client.ConnectAsync("broken");
+        var failed = await WaitForState(client, WSTunnelConnectionState.Failed);
+        Assert.NotEqual(0, failed.LastError);
+        var log = await new WireSockRpcLogClient().ReadLogsAsync();
+        Assert.Contains(log.Lines, line => line.Contains("'broken'") && line.Contains("PrivateKey"));
+
+        await client.DisconnectAsync("broken");
+        await WaitForState(client, WSTunnelConnectionState.Disconnected);
+    }
+
+    [Fact]
+    public void ProfileIsImportedListedReadRenamedAndRemoved()
+    {
+        using var appClient = new WireSockRpcAppClient();
+
+        appClient.ImportProfile("home", ValidProfile);
+        Assert.Contains("home", appClient.GetProfileList());
+        Assert.Equal(ValidProfile, appClient.GetProfile("home"));
+
+        appClient.RenameProfile("home", "cottage");
+        Assert.DoesNotContain("home", appClient.GetProfileList());
+        Assert.Equal(ValidProfile, appClient.ExportProfile("cottage"));
+
+        appClient.RemoveProfile("cottage");
+        Assert.DoesNotContain("cottage", appClient.GetProfileList());
+    }
+
+    [Fact]
+    public void UnknownProfileIsANonZeroStatusThatTheClientThrows()
+    {
+        using var appClient = new WireSockRpcAppClient();
+
+        var error = Assert.Throws<Exception>(() => appClient.GetProfile("nowhere"));
+        Assert.Contains("nowhere", error.Message);
+    }
+
+    [Fact]
+    public async Task ServiceConfigIsKeptAcrossAReload()
+    {
+        using var appClient = new WireSockRpcAppClient();
+        using var client = new WireSockRpcClient();
+        var config = appClient.GetConfig();
+        var instanceId = Guid.Parse(config.InstanceID);
+        Assert.NotNull(config.LastUpdateCheck);
+
+        config.InstanceID = string.Empty;
+        config.ActiveConfig = "office";
+        config.LogLimit = 5000;
+        config.LastUpdateCheck = Timestamp.FromDateTime(new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Utc));
+        appClient.SetConfig(config);
+        await client.ReloadConfigAsync();
+
+        var stored = appClient.GetConfig();
+        Assert.Equal(instanceId, Guid.Parse(stored.InstanceID));
+        Assert.Equal("office", stored.ActiveConfig);
+        Assert.Equal(5000u, stored.LogLimit);
+        Assert.Equal(config.LastUpdateCheck, stored.LastUpdateCheck);
+    }
+
+    [Fact]
+    public async Task FeedbackArchiveHoldsTheNamedFolderAndIsSent()
+    {
+        using var appClient = new WireSockRpcAppClient();
+        var appData = Directory.CreateDirectory(Path.Combine(service.DataFolder, "ClientAppData")).FullName;
+        File.WriteAllText(Path.Combine(appData, "client.log"), "client log line");
+
+        appClient.FeedbackStart();
+        appClient.FeedbackBuild(true, false, appData, string.Empty);
+        var status = new FeedbackOperationStatus();
+        for (var wait = 0; !status.IsFinished && wait < 200; wait++)
+        {
+            await Task.Delay(50);
+            appClient.FeedbackGetStatus(ref status);
+        }
+        Assert.True(status.IsFinished && !status.IsCanceled);
+
+        var zipPath = Path.Combine(service.DataFolder, "download.zip");
+        var progress = new LastReport();
+        appClient.FeedbackDownloadFile(zipPath, progress);
+        Assert.Equal(status.FileSize, new FileInfo(zipPath).Length);
+        Assert.Equal(status.FileSize, progress.Value);
+        using (var zip = ZipFile.OpenRead(zipPath))
+        {
+            using var reader = new StreamReader(zip.Entries.Single(entry => entry.Name == "client.log").Open());
+            Assert.Equal("client log line", reader.ReadToEnd());
+        }
+
+        appClient.FeedbackSend("Tester", "tester@example.com", "It works", true);
+        var sent = Directory.GetDirectories(Path.Combine(service.DataFolder, "Outbox")).Single();
+        Assert.Contains("It works", File.ReadAllText(Path.Combine(sent, "message.txt")));
+        Assert.True(File.Exists(Path.Combine(sent, "feedback.zip")));
+        appClient.FeedbackFinish();
+    }
+
+    [Fact]
+    public void LicenceKeyIsRefusedAndUnknownLicencesAreNotFound()
+    {
+        using var appClient = new WireSockRpcAppClient();
+
+        Assert.NotEqual(0, appClient.AddLicense("ABCD-EFGH-IJKL-MNOP"));
+        Assert.Empty(appClient.GetLicenses().Licenses);
+        Assert.NotEqual(0, appClient.SetActiveLicense("no-such-licence"));
+        Assert.NotEqual(0, appClient.RemoveLicenseById("no-such-licence"));
+    }
+
+    private static async Task<RpcGetConnectionStatusResponse> WaitForState(WireSockRpcClient client, WSTunnelConnectionState state)
+    {
+        for (var wait = 0; wait < 200; wait++)
+        {
+            var status = await client.GetStatusAsync(string.Empty);
+            if ((WSTunnelConnectionState)status.ConnectionState == state)
+            {
+                return status;
+            }
+            await Task.Delay(50);
+        }
+        throw new TimeoutException($"The service never reached {state}.");
+    }
+
+    private sealed class LastReport : IProgress<int>
+    {
+        public int Value { get; private set; }
+
+        public void Report(int value) => Value = value;
+    }
+}
