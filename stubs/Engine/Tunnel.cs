@@ -1,5 +1,6 @@
 // Stand-in for the VPN engine: the one tunnel. It carries no traffic; it checks the profile,
-// moves through the wire states and counts the time since it connected.
+// moves through the wire states, counts the time since it connected and keeps the kill switch's
+// network lock as a flag.
 namespace ZaltaVan.Engine;
 
 /// <summary>
@@ -16,7 +17,7 @@ public enum TunnelState
     Disconnecting
 }
 
-public sealed record TunnelStatus(TunnelState State, string Profile, int LastError, TimeSpan ConnectionTime);
+public sealed record TunnelStatus(TunnelState State, string Profile, int LastError, TimeSpan ConnectionTime, bool NetworkLocked);
 
 public sealed class Tunnel
 {
@@ -24,16 +25,19 @@ public sealed class Tunnel
     public const int ErrorInvalidProfile = 13;
 
     private readonly ProfileStore _profiles;
+    private readonly ServiceConfigStore _config;
     private readonly EngineLog _log;
     private readonly Lock _lock = new Lock();
     private TunnelState _state = TunnelState.Disconnected;
     private string _profile = string.Empty;
     private int _lastError;
     private DateTime _connectedAt;
+    private bool _networkLocked;
 
-    public Tunnel(ProfileStore profiles, EngineLog log)
+    public Tunnel(ProfileStore profiles, ServiceConfigStore config, EngineLog log)
     {
         _profiles = profiles;
+        _config = config;
         _log = log;
     }
 
@@ -44,7 +48,7 @@ public sealed class Tunnel
             lock (_lock)
             {
                 var connectionTime = _state == TunnelState.Connected ? DateTime.UtcNow - _connectedAt : TimeSpan.Zero;
-                return new TunnelStatus(_state, _profile, _lastError, connectionTime);
+                return new TunnelStatus(_state, _profile, _lastError, connectionTime, _networkLocked);
             }
         }
     }
@@ -102,6 +106,8 @@ public sealed class Tunnel
                 _state = TunnelState.Disconnected;
                 _profile = string.Empty;
                 _lastError = 0;
+                var config = _config.Get();
+                _networkLocked = config.EnableKillSwitch && config.KillSwitchPreserveLock;
             }
             _log.Write($"Disconnected profile '{profile}'");
             if (!string.IsNullOrEmpty(reconnectProfile))
@@ -109,6 +115,18 @@ public sealed class Tunnel
                 Connect(reconnectProfile);
             }
         });
+    }
+
+    /// <summary>
+    /// Lifts the kill switch's lock until the next connect.
+    /// </summary>
+    public void ResetNetworkLock()
+    {
+        lock (_lock)
+        {
+            _networkLocked = false;
+        }
+        _log.Write("Network lock reset");
     }
 
     private void Establish(string profile)
@@ -135,6 +153,8 @@ public sealed class Tunnel
             _state = error == 0 ? TunnelState.Connected : TunnelState.Failed;
             _lastError = error;
             _connectedAt = DateTime.UtcNow;
+            // With the kill switch on, traffic stays blocked while connected and after a failure.
+            _networkLocked = _config.Get().EnableKillSwitch;
         }
         _log.Write(error == 0 ? $"Connected profile '{profile}'" : $"Failed to connect profile '{profile}': {problem}");
     }

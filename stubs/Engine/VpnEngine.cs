@@ -18,8 +18,8 @@ public sealed class VpnEngine
             : folder;
         Directory.CreateDirectory(DataFolder);
         Profiles = new ProfileStore(Path.Combine(DataFolder, "Profiles"));
-        Tunnel = new Tunnel(Profiles, Log);
         Config = new ServiceConfigStore(Path.Combine(DataFolder, "ServiceConfig.json"));
+        Tunnel = new Tunnel(Profiles, Config, Log);
         Feedback = new FeedbackBuilder(Path.Combine(DataFolder, "Feedback"), Path.Combine(DataFolder, "Outbox"), Log);
         Licenses = new LicenseStore(Path.Combine(DataFolder, "Licenses"), Log);
     }

@@ -88,6 +88,28 @@ public sealed class ServiceTests(ServiceFixture service)
     }
 
     [Fact]
+    public async Task KillSwitchLocksTheNetworkOnFailureUntilTheLockIsReset()
+    {
+        using var appClient = new WireSockRpcAppClient();
+        using var client = new WireSockRpcClient();
+        var config = appClient.GetConfig();
+        config.InstanceID = string.Empty;
+        config.EnableKillSwitch = true;
+        appClient.SetConfig(config);
+        appClient.ImportProfile("locked", "[Interface]\nAddress = 10.8.0.4/32\n");
+
+        await client.ConnectAsync("locked");
+        Assert.True((await WaitForState(client, WSTunnelConnectionState.Failed)).IsNetworkLockActive);
+        await client.ResetNetworkLock();
+        Assert.False((await client.GetStatusAsync(string.Empty)).IsNetworkLockActive);
+
+        config.EnableKillSwitch = false;
+        appClient.SetConfig(config);
+        await client.DisconnectAsync("locked");
+        await WaitForState(client, WSTunnelConnectionState.Disconnected);
+    }
+
+    [Fact]
     public void ProfileIsImportedListedReadRenamedAndRemoved()
     {
         using var appClient = new WireSockRpcAppClient();

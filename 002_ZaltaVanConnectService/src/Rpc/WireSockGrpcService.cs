@@ -15,7 +15,8 @@ public sealed class WireSockGrpcService(VpnEngine engine) : WireSockGrpc.WireSoc
         return Task.FromResult(new RpcServerHelloResponse
         {
             ProtocolVersion = ProtocolVersion.ProtocolCurrent,
-            ConnectionState = (int)engine.Tunnel.Status.State
+            ConnectionState = (int)engine.Tunnel.Status.State,
+            IsNetworkLockActive = engine.Tunnel.Status.NetworkLocked
         });
     }
 
@@ -39,6 +40,7 @@ public sealed class WireSockGrpcService(VpnEngine engine) : WireSockGrpc.WireSoc
             ConnectionState = (int)status.State,
             Profile = status.Profile,
             LastError = status.LastError,
+            IsNetworkLockActive = status.NetworkLocked,
             // The stand-in tunnel carries no traffic and raises no tunnel events.
             TunnelEvent = -1,
             VirtualAdapterMode = engine.Config.Get().VirtualAdapterMode,
@@ -52,11 +54,9 @@ public sealed class WireSockGrpcService(VpnEngine engine) : WireSockGrpc.WireSoc
         return Task.FromResult(new RpcStatusResponse());
     }
 
-    /// <summary>
-    /// The stand-in never locks the network, so there is no lock to reset.
-    /// </summary>
     public override Task<RpcStatusResponse> RpcResetNetworkLock(Empty request, ServerCallContext context)
     {
+        engine.Tunnel.ResetNetworkLock();
         return Task.FromResult(new RpcStatusResponse());
     }
 }
