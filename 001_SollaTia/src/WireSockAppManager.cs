@@ -7,6 +7,7 @@ using WireSock.Core.Native;
 using SollaTia.ACL;
 using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
+using SollaTia.Pages;
 using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
@@ -55,6 +56,7 @@ namespace SollaTia
         public event WireSockServiceEventHandler ServiceConnectionEvent;
 
         private string _activeProfile;
+        private Window _logsWindow;
 
         private WireSockAppManager()
         {
@@ -321,8 +323,27 @@ namespace SollaTia
             }
         }
 
+        /// <summary>
+        /// Shows the connection log page in a window of its own; while it is open a second request
+        /// brings it to the front.
+        /// </summary>
         public void OnShowLogs(object sender)
         {
+            if (_logsWindow == null)
+            {
+                _logsWindow = new Window
+                {
+                    Owner = MainWindow,
+                    Title = Resources.xstrLogs,
+                    Content = new ConnectionLogsPage(),
+                    Width = 800,
+                    Height = 500,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner
+                };
+                _logsWindow.Closed += (_, _) => _logsWindow = null;
+                _logsWindow.Show();
+            }
+            _logsWindow.Activate();
         }
 
         public void OnShowFeedback(object sender)

@@ -48,7 +48,7 @@ public sealed class ServiceTestCollection : ICollectionFixture<ServiceFixture>
 [Collection(ServiceTestCollection.Name)]
 public sealed class ServiceTests(ServiceFixture service)
 {
-    private const string ValidProfile =
+    internal const string ValidProfile =
         "[Interface]\nPrivateKey = 8DSuGHpT7Mlgq1YBQVrT4wDTM8FivrrT27CDUbVtG1M=\nAddress = 10.8.0.2/32\n\n" +
         "[Peer]\nPublicKey = m0aFdDmSQm9iuUvPY2XxRZ+7qdlzMfKi6NzqgLUr0BU=\nEndpoint = vpn.example.com:51820\nAllowedIPs = 0.0.0.0/0\n";
 
