@@ -437,7 +437,18 @@ namespace SollaTia
 
         public bool LogAutoScroll { get; set; }
 
-        public string Culture { get; set; }
+        private string _culture;
+
+        public string Culture
+        {
+            get => _culture;
+            set
+            {
+                if (value == _culture) return;
+                _culture = value;
+                OnSettingsUpdated(new SettingsUpdateEventArgs(nameof(Culture)));
+            }
+        }
 
         public bool RestartingElevated { get; set; }
         public bool RunAsAdmin { get; set; }

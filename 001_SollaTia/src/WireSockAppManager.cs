@@ -165,7 +165,7 @@ namespace SollaTia
             {
                 AppSettings.Default.LoadRemote();
                 ReloadProfiles();
-                if (StartupArgs?.AutoConnect == true && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
+                if ((StartupArgs?.AutoConnect == true || AppSettings.Default.AutoConnect) && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
                 {
                     ConnectDisconnectRequest();
                 }
@@ -329,8 +329,26 @@ namespace SollaTia
         {
         }
 
+        /// <summary>
+        /// Opens the settings window on its General tab, owned by the main window, or brings the
+        /// open one to the front. While open it is MainWindow.SettingsWnd.
+        /// </summary>
         public void OnShowSettingWindow(object sender)
         {
+            if (MainWindow.SettingsWnd is { } settingsWnd)
+            {
+                if (settingsWnd.WindowState == WindowState.Minimized)
+                {
+                    settingsWnd.WindowState = WindowState.Normal;
+                }
+                settingsWnd.Activate();
+                return;
+            }
+
+            var settingsWindow = new SettingsWindow { Owner = MainWindow };
+            settingsWindow.Closed += (_, _) => MainWindow.SettingsWnd = null;
+            MainWindow.SettingsWnd = settingsWindow;
+            settingsWindow.Show(SettingsWindow.SettingsWindowOpenMode.ModeGeneral);
         }
 
         public static void AppCheckUpdate(bool silentMode, bool showBalloon)

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using SollaTia.ViewModel;
 
@@ -210,6 +211,25 @@ namespace SollaTia.Pages
             // while that parent is the scrolled panel and starts at offset zero.
             var itemPositionOnPage = expander.TranslatePoint(new Point(0, 0), parent);
             scrollViewer.ScrollToVerticalOffset(itemPositionOnPage.Y);
+        }
+
+        /// <summary>
+        /// Hands a double-click to the view model's command with the parameters its buttons use:
+        /// the list box, then its input and list property names, which its Tag holds as
+        /// "Input,List".
+        /// </summary>
+        private void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is not ListBox { Tag: string names } listBox || DataContext is not NetworkSettingsViewModel viewModel)
+            {
+                return;
+            }
+
+            var parameter = new object[] { listBox }.Concat(names.Split(',')).ToArray();
+            if (viewModel.MouseDoubleClickCommand.CanExecute(parameter))
+            {
+                viewModel.MouseDoubleClickCommand.Execute(parameter);
+            }
         }
 
         /// <summary>

@@ -9,10 +9,27 @@ namespace SollaTia.ViewModel
         }
 
         /// <summary>
-        /// This view model always reports false.
+        /// Follows the app manager; the encryption switch is enabled only in the Pro version.
         /// </summary>
-        public bool IsProVersion => false;
+        public bool IsProVersion => WireSockAppManager.IsProVersion;
 
-        public bool EncryptProfiles { get; set; }
+        /// <summary>
+        /// The service's setting: a change is stored in AppSettings and sent with SaveRemote.
+        /// </summary>
+        public bool EncryptProfiles
+        {
+            get
+            {
+                return AppSettings.Default.EncryptProfiles;
+            }
+            set
+            {
+                if (AppSettings.Default.EncryptProfiles != value)
+                {
+                    AppSettings.Default.EncryptProfiles = value;
+                    AppSettings.Default.SaveRemote();
+                }
+            }
+        }
     }
 }

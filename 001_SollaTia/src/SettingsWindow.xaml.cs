@@ -1,0 +1,55 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using SollaTia.Pages;
+using SollaTia.ViewModel;
+
+namespace SollaTia
+{
+    /// <summary>
+    /// The settings window: a tab per settings page and an About tab. The network and security
+    /// pages save each change; the general settings are saved when the window closes.
+    /// </summary>
+    public partial class SettingsWindow : Window
+    {
+        public enum SettingsWindowOpenMode
+        {
+            ModeGeneral,
+            ModeAbout
+        }
+
+        private readonly NetworkSettingsPage _networkSettingsPage = new();
+
+        public SettingsWindow()
+        {
+            InitializeComponent();
+
+            TabGeneral.Content = Host(new GeneralSettingsPage());
+            TabNetwork.Content = Host(_networkSettingsPage);
+            TabSecurity.Content = Host(new SecuritySettingsPage());
+            // The Profiles and Licence tabs are filled the same way, e.g.
+            // TabLicense.Content = Host(new LicensePage(this)).
+
+            Closed += (_, _) =>
+            {
+                AppSettings.Default.Save();
+                (_networkSettingsPage.DataContext as NetworkSettingsViewModel)?.Dispose();
+            };
+        }
+
+        /// <summary>
+        /// A page can only be shown inside a frame or a window.
+        /// </summary>
+        private static Frame Host(Page page) => new() { Content = page, NavigationUIVisibility = NavigationUIVisibility.Hidden };
+
+        /// <summary>
+        /// Shows the window with the tab the mode names selected.
+        /// </summary>
+        public void Show(SettingsWindowOpenMode mode)
+        {
+            SettingsTabs.SelectedItem = mode == SettingsWindowOpenMode.ModeAbout ? TabAbout : TabGeneral;
+            Show();
+            Activate();
+        }
+    }
+}
