@@ -261,6 +261,8 @@ namespace SollaTia
             Settings.Default.ConfirmProfileRemoval = ConfirmProfileRemoval;
             Settings.Default.PreferredMaskingDomains = PreferredMaskingDomains;
             Settings.Default.EnableAnalytics = EnableAnalytics;
+            // Crash reports are sent only while analytics are on.
+            Sentry.SentrySupport.IsEnabled = EnableAnalytics;
             Settings.Default.ConfirmUnlockNetwork = ConfirmUnlockNetwork;
             Settings.Default.UseSystemTrayToolTip = _useSystemTrayToolTip;
 
