@@ -7,6 +7,7 @@ using WireSock.Core.Native;
 using SollaTia.ACL;
 using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
+using SollaTia.Licensing;
 using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
@@ -37,13 +38,18 @@ namespace SollaTia
             }
         }
 
-        public static bool IsProVersion => false;
+        /// <summary>
+        /// True only while the service holds an active licence that is valid and allows running
+        /// today (see LicenseManager.IsActiveLicenseValid).
+        /// </summary>
+        public static bool IsProVersion => _current?.LicenseManager.IsActiveLicenseValid(DateOnly.FromDateTime(DateTime.UtcNow)) == true;
 
         public WireSockAppManagerStartupArgs StartupArgs { get; set; }
 
         public WireSockRpcClient RpcVpnClient { get; } = new WireSockRpcClient();
         public WireSockRpcAppClient RpcAppClient { get; } = new WireSockRpcAppClient();
         public WireSockProfileManagerRpc ProfileManager { get; }
+        public LicenseManager LicenseManager { get; }
         public SollaTiaionManagerRpc WireSockManager { get; private set; }
         public WireSockServiceAcl ServiceAcl { get; private set; } = new WireSockServiceAcl();
         public MainWindow MainWindow { get; set; }
@@ -59,6 +65,7 @@ namespace SollaTia
         private WireSockAppManager()
         {
             ProfileManager = new WireSockProfileManagerRpc(RpcAppClient);
+            LicenseManager = new LicenseManager(RpcAppClient);
         }
 
         private void Start()
@@ -165,6 +172,7 @@ namespace SollaTia
             {
                 AppSettings.Default.LoadRemote();
                 ReloadProfiles();
+                LicenseManager.ReloadLicenses();
                 if (StartupArgs?.AutoConnect == true && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
                 {
                     ConnectDisconnectRequest();

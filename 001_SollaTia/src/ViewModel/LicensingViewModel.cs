@@ -26,9 +26,7 @@ namespace SollaTia.ViewModel
 
         public LicensingViewModel()
         {
-            // The value is discarded; the getter is read only for its side effects, before the
-            // list is loaded.
-            _ = WireSockAppManager.Current;
+            _licenseManager = WireSockAppManager.Current.LicenseManager;
             AppSettings.Default.SettingsUpdated += OnSettingsUpdated;
             ReloadList();
         }
@@ -82,7 +80,7 @@ namespace SollaTia.ViewModel
                         Owner = baseLicense.Owner,
                         Type = baseLicense.Kind.ToString(),
                         LicenseId = baseLicense.LicenseId,
-                        Seats = baseLicense.Metric == BaseLicenseMetricType.Nodes ? $"{baseLicense.Seats}" : $"{baseLicense.Seats}·{baseLicense.Metric}",
+                        Seats = baseLicense.Metric == SeatMetric.Device ? $"{baseLicense.Seats}" : $"{baseLicense.Seats}·{baseLicense.Metric}",
                         ValidUntil = baseLicense.ContractUntilRaw,
                         Key = baseLicense.Key,
                         IsExpired = baseLicense.IsExpired,
@@ -104,7 +102,7 @@ namespace SollaTia.ViewModel
                         Owner = baseLicense.Owner,
                         Type = baseLicense.Kind.ToString(),
                         LicenseId = baseLicense.LicenseId,
-                        Seats = baseLicense.Metric == BaseLicenseMetricType.Nodes ? $"{effective.EffectiveSeats}" : $"{effective.EffectiveSeats}·{baseLicense.Metric}",
+                        Seats = baseLicense.Metric == SeatMetric.Device ? $"{effective.EffectiveSeats}" : $"{effective.EffectiveSeats}·{baseLicense.Metric}",
                         ValidUntil = $"{effective.EffectiveContractUntil}",
                         Key = string.Empty,
                         IsExpired = effective is { IsExpired: true } || !effective.IsBuildAllowed(_licenseManager.AppBuildDate),
