@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Grpc.Core;
+using WireSock.Core.Native;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
 using static SollaTia.Logger.CommonLoggers;
@@ -40,9 +41,9 @@ public sealed class LicenseManager(WireSockRpcAppClient rpcAppClient)
     public string ActiveLicenseString => ActiveStore?.Effective.Summary ?? string.Empty;
 
     /// <summary>
-    /// The day the client was built, the date the licence's contract must cover for updates.
+    /// The day the client's executable was built (written): the day an update entitlement must cover.
     /// </summary>
-    public DateOnly AppBuildDate { get; } = DateOnly.FromDateTime(File.GetLastWriteTimeUtc(typeof(LicenseManager).Assembly.Location));
+    public DateOnly AppBuildDate { get; } = DateOnly.FromDateTime(File.GetLastWriteTimeUtc(ApplicationEx.AppFullPath));
 
     /// <summary>
     /// True only when the active licence is not blacklisted and allows running on that day. An id
