@@ -27,8 +27,7 @@ namespace SollaTia
             TabGeneral.Content = Host(new GeneralSettingsPage());
             TabNetwork.Content = Host(_networkSettingsPage);
             TabSecurity.Content = Host(new SecuritySettingsPage());
-            // The Profiles and Licence tabs are filled the same way, e.g.
-            // TabLicense.Content = Host(new LicensePage(this)).
+            TabLicense.Content = Host(new LicensePage(this));
 
             Closed += (_, _) =>
             {
