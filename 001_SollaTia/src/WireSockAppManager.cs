@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using FluentScheduler;
 using Microsoft.Win32;
 using WireSock.Core;
 using WireSock.Core.Native;
@@ -9,6 +10,8 @@ using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
 using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
+using SollaTia.Update;
+using SollaTia.ViewModel;
 using SollaTia.ZaltaVan;
 
 namespace SollaTia
@@ -55,6 +58,7 @@ namespace SollaTia
         public event WireSockServiceEventHandler ServiceConnectionEvent;
 
         private string _activeProfile;
+        private static UpdateManager _updateManager;
 
         private WireSockAppManager()
         {
@@ -67,6 +71,13 @@ namespace SollaTia
             WireSockManager.OnConnectionEvent += _ => NotifyConnectionState();
             WireSockManager.OnServiceConnectionEvent += OnServiceConnection;
             ProfileManager.ProfileListChangedEvent += OnProfileListChanged;
+            AppSettings.Default.SettingsUpdated += (_, e) =>
+            {
+                if (e.Name == nameof(AppSettings.UpdateCheckSchedule))
+                {
+                    ScheduleUpdateChecks();
+                }
+            };
         }
 
         /// <summary>
@@ -164,6 +175,7 @@ namespace SollaTia
             if (e.Connected)
             {
                 AppSettings.Default.LoadRemote();
+                ScheduleUpdateChecks();
                 ReloadProfiles();
                 if (StartupArgs?.AutoConnect == true && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
                 {
@@ -333,12 +345,90 @@ namespace SollaTia
         {
         }
 
-        public static void AppCheckUpdate(bool silentMode, bool showBalloon)
+        /// <summary>
+        /// Schedules the update checks as AppSettings.UpdateCheckSchedule says: one at once when
+        /// the last check is a period or more ago, then one every period. Never (and Auto, which
+        /// names no period) schedules none.
+        /// </summary>
+        private static void ScheduleUpdateChecks()
         {
+            JobManager.RemoveAllJobs();
+            var period = AppSettings.Default.UpdateCheckSchedule switch
+            {
+                UpdateSchedule.Daily => TimeSpan.FromDays(1),
+                UpdateSchedule.Weekly => TimeSpan.FromDays(7),
+                UpdateSchedule.Monthly => TimeSpan.FromDays(30),
+                UpdateSchedule.Minutely => TimeSpan.FromMinutes(1),
+                _ => TimeSpan.Zero
+            };
+            if (period == TimeSpan.Zero)
+            {
+                return;
+            }
+
+            if (AppSettings.Default.LastUpdateCheck + period <= DateTime.Now)
+            {
+                JobManager.AddJob(new UpdateCheckJob(), s => s.ToRunNow());
+            }
+            JobManager.AddJob(new RegularUpdateCheckJob(), s => s.ToRunEvery(period));
         }
 
+        /// <summary>
+        /// Checks the update feed, on the UI thread. Silent (the scheduled jobs): no window shows
+        /// the result, and with AppSettings.AutoUpdate a newer installer is downloaded ahead;
+        /// otherwise (the user's check) the progress, summary and download windows lead to the
+        /// install. A check still running is left to finish.
+        /// </summary>
+        public static void AppCheckUpdate(bool silentMode, bool showBalloon)
+        {
+            if (_updateManager == null)
+            {
+                _updateManager = new UpdateManager();
+                _updateManager.OnUpdateCheckComplete += OnUpdateCheckComplete;
+            }
+            if (_updateManager.IsBusy)
+            {
+                return;
+            }
+
+            _updateManager.SilentMode = silentMode;
+            _updateManager.ShowBalloon = showBalloon;
+            _updateManager.AutoUpdate = AppSettings.Default.AutoUpdate;
+            _updateManager.OwnerWindow = Current.MainWindow;
+            _updateManager.CheckUpdateAvailable();
+        }
+
+        /// <summary>
+        /// A check that did not fail is the last check; a newer version shows in the main window;
+        /// an installer that passed validation is started (bRestart).
+        /// </summary>
+        private static void OnUpdateCheckComplete(object sender, bool bRestart)
+        {
+            if (!_updateManager.IsFailure)
+            {
+                AppSettings.Default.LastUpdateCheck = DateTime.Now;
+                AppSettings.Default.SaveRemote();
+            }
+            if (Current.MainWindow?.DataContext is MainWindowViewModel viewModel)
+            {
+                viewModel.IsAppUpdateAvailable = _updateManager.UpdateAvailable;
+            }
+            if (bRestart)
+            {
+                new PostProcessingCommand(PostProcessingCommandType.Update).Execute();
+            }
+        }
+
+        /// <summary>
+        /// Starts the downloaded installer and, when it started, shuts the app down so that the
+        /// installer can replace it.
+        /// </summary>
         public void StartUpdateAndShutdown()
         {
+            if (_updateManager?.InstallUpdate() == true)
+            {
+                Application.Current.Shutdown();
+            }
         }
 
         /// <summary>

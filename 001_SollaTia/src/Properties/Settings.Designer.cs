@@ -480,6 +480,18 @@ namespace SollaTia.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:8000/update.json")]
+        public string UpdateJsonUrl {
+            get {
+                return ((string)(this["UpdateJsonUrl"]));
+            }
+            set {
+                this["UpdateJsonUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool UpdateNotification {
             get {

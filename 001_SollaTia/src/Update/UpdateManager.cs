@@ -246,13 +246,17 @@ namespace SollaTia.Update
                         // for silent mode we have AutoUpdate flag
                         if (AutoUpdate)
                         {
-                            // A signed installer already in the update folder, whose version
-                            // matches the version passed in, is reused instead of downloaded
-                            // again.
-                            if (!IsLocalUpdateAvailable(ApplicationEx.AppVersion, ApplicationEx.AppUpdateFolderPath))
+                            // A signed installer of the new version already in the update
+                            // folder is reused instead of downloaded again.
+                            if (!IsLocalUpdateAvailable(NewVersion, ApplicationEx.AppUpdateFolderPath))
                             {
                                 // auto-download if needed
                                 DownloadFile();
+                            }
+                            else
+                            {
+                                NotifyUpdateCheckComplete();
+                                IsBusy = false;
                             }
                         }
                         else
@@ -436,6 +440,11 @@ namespace SollaTia.Update
                     {
                         OnUpdateInstallationRequest(this, EventArgs.Empty);
                     }
+                    else
+                    {
+                        IsBusy = false;
+                        NotifyUpdateCheckComplete();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -483,7 +492,7 @@ namespace SollaTia.Update
         }
 
         // throw exception if error
-        private void ValidateUpdateBinary(string filePath, Version updateVersion, long? fileSize, string fileHash)
+        internal void ValidateUpdateBinary(string filePath, Version updateVersion, long? fileSize, string fileHash)
         {
             // Checks run in this order: hash, signature, size, version. Each failure throws
             // InvalidOperationException, and the completion handler in DownloadFile catches it. A
