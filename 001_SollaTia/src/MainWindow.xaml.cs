@@ -41,6 +41,8 @@ namespace SollaTia
             }
         }
 
+        private void Update_Click(object sender, RoutedEventArgs e) => WireSockAppManager.AppCheckUpdate(false, false);
+
         private void UnlockNetwork_Click(object sender, RoutedEventArgs e)
         {
             WireSockAppManager.Current.ResetNetworkLock();

@@ -36,6 +36,8 @@ namespace SollaTia
             };
         }
 
+        private void Button_ClickCheckForUpdates(object sender, RoutedEventArgs e) => WireSockAppManager.AppCheckUpdate(false, false);
+
         /// <summary>
         /// A page can only be shown inside a frame or a window.
         /// </summary>
