@@ -33,6 +33,11 @@ public sealed class LicenseManager(WireSockRpcAppClient rpcAppClient)
 
     public List<LicenseStore> Stores { get; private set; } = [];
 
+    /// <summary>
+    /// Raised after each reload, on the caller's thread.
+    /// </summary>
+    public event EventHandler LicensesChanged;
+
     private LicenseStore ActiveStore => Stores.Find(s => s.Base.LicenseId == ActiveLicenseId);
 
     /// <summary>
@@ -109,6 +114,7 @@ public sealed class LicenseManager(WireSockRpcAppClient rpcAppClient)
 
         Stores = records.Where(r => string.IsNullOrEmpty(r.ParentLicenseId)).Select(b => Build(b, records.Where(o => o.ParentLicenseId == b.LicenseId).ToList())).ToList();
         ActiveLicenseId = activeId;
+        LicensesChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -79,6 +79,7 @@ namespace SollaTia.ViewModel
 
             wireSockAppManager.ProfileManager.ProfileListChangedEvent += OnProfileListChangedEvent;
             wireSockAppManager.ServiceConnectionEvent += OnServiceConnectionEventHandler;
+            wireSockAppManager.LicenseManager.LicensesChanged += OnLicensingNotificationEventHandler;
 
             AppSettings.Default.SettingsUpdated += OnSettingsUpdated;
 
@@ -545,7 +546,7 @@ namespace SollaTia.ViewModel
                 }
             }
         }
-        public bool IsNoActiveLicense { get; set; }
+        public bool IsNoActiveLicense => !WireSockAppManager.IsProVersion;
         #endregion
 
         #region KillSwitch panel
