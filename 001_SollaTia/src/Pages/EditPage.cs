@@ -2,7 +2,7 @@ namespace SollaTia.Pages
 {
     public enum EditMode
     {
-        New,
+        NewWizard,
         NewText,
         Text,
         Wizard,

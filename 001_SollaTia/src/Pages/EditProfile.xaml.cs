@@ -10,7 +10,7 @@ using WireSock.Core;
 using WireSock.Core.Extensions;
 using WireSock.Core.Native;
 
-namespace SollaTia.Pages
+namespace SollaTia.ViewModel
 {
     /// <summary>
     /// View model behind the profile edit page. WPF reads the IDataErrorInfo indexer for each bound
@@ -55,6 +55,7 @@ namespace SollaTia.Pages
             H2NotValid = 33554432,
             H3NotValid = 67108864,
             H4NotValid = 134217728,
+            ProfileTextNotValid = 268435456,
         }
 
         private WireSockProfile _wrProfile;
@@ -352,6 +353,36 @@ namespace SollaTia.Pages
         }
 
         /// <summary>
+        /// Reads the loaded profile into the view again, dropping the edits made since.
+        /// </summary>
+        public void Reload()
+        {
+            if (_wrProfile != null)
+            {
+                LoadFromWireSockProfile(ref _wrProfile, _bNewProfile);
+            }
+        }
+
+        /// <summary>
+        /// Told by the text validation (MyDocumentHighlighter) whether the profile text is valid:
+        /// an invalid text blocks saving and shows the message in Error.
+        /// </summary>
+        public void Invalidate(bool ok, string? msg)
+        {
+            if (ok)
+            {
+                _uError &= ~WireSockProfileValidity.ProfileTextNotValid;
+            }
+            else
+            {
+                _uError |= WireSockProfileValidity.ProfileTextNotValid;
+            }
+
+            this.Error = msg ?? string.Empty;
+            this.CanSave = ok;
+        }
+
+        /// <summary>
         /// Case-insensitive match against the localized placeholder text, using the current
         /// culture.
         /// </summary>
@@ -359,6 +390,10 @@ namespace SollaTia.Pages
         {
             return string.Equals(stringToTest, NoFiltersString, StringComparison.CurrentCultureIgnoreCase);
         }
+
+        public WireSockProfileViewMode ViewMode { get; set; }
+
+        public WireSockProfileEditWizardExpansion WizardExpansion { get; set; }
 
         public bool NewProfile
         {
@@ -771,7 +806,7 @@ namespace SollaTia.Pages
 
         /// <summary>
         /// Shows On/Off from the profile value when one is set. An empty value falls back to the
-        /// global TunnelMode setting.
+        /// global VirtualAdapterMode setting.
         /// </summary>
         public string VirtualAdapterModeStatus
         {
@@ -783,7 +818,7 @@ namespace SollaTia.Pages
                 }
                 else
                 {
-                    return (Properties.Settings.Default.TunnelMode == (int)WireSockTunnelMode.VirtualAdapter) ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
+                    return AppSettings.Default.VirtualAdapterMode ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
                 }
             }
         }
@@ -803,7 +838,7 @@ namespace SollaTia.Pages
                 }
                 else
                 {
-                    return ((Properties.Settings.Default.TunnelMode == (int)WireSockTunnelMode.VirtualAdapter) && !ApplicationEx.IsCurrentProcessElevated()) ? Properties.Resources.xstrRestartRequired : Properties.Resources.xstrGlobalSettings;
+                    return (AppSettings.Default.VirtualAdapterMode && !ApplicationEx.IsCurrentProcessElevated()) ? Properties.Resources.xstrRestartRequired : Properties.Resources.xstrGlobalSettings;
                 }
             }
         }
@@ -840,7 +875,7 @@ namespace SollaTia.Pages
                 }
                 else
                 {
-                    return Properties.Settings.Default.BypassLanTraffic ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
+                    return AppSettings.Default.BypassLanTraffic ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
                 }
             }
         }
@@ -1287,7 +1322,7 @@ namespace SollaTia.Pages
                 }
                 else
                 {
-                    return Properties.Settings.Default.EnableJunkPackets ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
+                    return AppSettings.Default.EnableJunkPackets ? Properties.Resources.xstrOn : Properties.Resources.xstrOff;
                 }
             }
         }
@@ -1772,9 +1807,20 @@ namespace SollaTia.Pages
         }
 
         /// <summary>
-        /// Only per-property messages are used. The object-level error is always empty.
+        /// The object-level error: the last message of the text validation, empty when none.
         /// </summary>
-        public string Error => string.Empty;
+        public string Error
+        {
+            get => _error;
+            set
+            {
+                _error = value;
+                NotifyPropertyChanged("Error");
+            }
+        }
+
+        private string _error = string.Empty;
+
         /// <summary>
         /// WPF calls this for every binding that has data-error validation. Besides returning the
         /// message, it updates _uError and raises CanSave.
