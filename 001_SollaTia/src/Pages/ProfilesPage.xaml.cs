@@ -71,6 +71,8 @@ namespace SollaTia.Pages
                 return;
             }
 
+            // Set here rather than bound both ways: the header and the import entry are no profiles.
+            _viewModel.SelectedItem = ListBoxProfiles.SelectedItem as ProfileItem;
             ShowSelection();
         }
 
