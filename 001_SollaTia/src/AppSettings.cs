@@ -261,6 +261,8 @@ namespace SollaTia
             Settings.Default.ConfirmProfileRemoval = ConfirmProfileRemoval;
             Settings.Default.PreferredMaskingDomains = PreferredMaskingDomains;
             Settings.Default.EnableAnalytics = EnableAnalytics;
+            // Crash reports are sent only while analytics are on.
+            Sentry.SentrySupport.IsEnabled = EnableAnalytics;
             Settings.Default.ConfirmUnlockNetwork = ConfirmUnlockNetwork;
             Settings.Default.UseSystemTrayToolTip = _useSystemTrayToolTip;
 
@@ -437,7 +439,18 @@ namespace SollaTia
 
         public bool LogAutoScroll { get; set; }
 
-        public string Culture { get; set; }
+        private string _culture;
+
+        public string Culture
+        {
+            get => _culture;
+            set
+            {
+                if (value == _culture) return;
+                _culture = value;
+                OnSettingsUpdated(new SettingsUpdateEventArgs(nameof(Culture)));
+            }
+        }
 
         public bool RestartingElevated { get; set; }
         public bool RunAsAdmin { get; set; }

@@ -7,6 +7,7 @@ using WireSock.Core.Native;
 using SollaTia.ACL;
 using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
+using SollaTia.Pages;
 using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
@@ -55,6 +56,7 @@ namespace SollaTia
         public event WireSockServiceEventHandler ServiceConnectionEvent;
 
         private string _activeProfile;
+        private Window _logsWindow;
 
         private WireSockAppManager()
         {
@@ -165,7 +167,7 @@ namespace SollaTia
             {
                 AppSettings.Default.LoadRemote();
                 ReloadProfiles();
-                if (StartupArgs?.AutoConnect == true && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
+                if ((StartupArgs?.AutoConnect == true || AppSettings.Default.AutoConnect) && !WireSockManager.Connected && !string.IsNullOrEmpty(_activeProfile))
                 {
                     ConnectDisconnectRequest();
                 }
@@ -321,16 +323,53 @@ namespace SollaTia
             }
         }
 
+        /// <summary>
+        /// Shows the connection log page in a window of its own; while it is open a second request
+        /// brings it to the front.
+        /// </summary>
         public void OnShowLogs(object sender)
         {
+            if (_logsWindow == null)
+            {
+                _logsWindow = new Window
+                {
+                    Owner = MainWindow,
+                    Title = Resources.xstrLogs,
+                    Content = new ConnectionLogsPage(),
+                    Width = 800,
+                    Height = 500,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner
+                };
+                _logsWindow.Closed += (_, _) => _logsWindow = null;
+                _logsWindow.Show();
+            }
+            _logsWindow.Activate();
         }
 
         public void OnShowFeedback(object sender)
         {
         }
 
+        /// <summary>
+        /// Opens the settings window on its General tab, owned by the main window, or brings the
+        /// open one to the front. While open it is MainWindow.SettingsWnd.
+        /// </summary>
         public void OnShowSettingWindow(object sender)
         {
+            if (MainWindow.SettingsWnd is { } settingsWnd)
+            {
+                if (settingsWnd.WindowState == WindowState.Minimized)
+                {
+                    settingsWnd.WindowState = WindowState.Normal;
+                }
+                settingsWnd.Activate();
+                return;
+            }
+
+            var settingsWindow = new SettingsWindow { Owner = MainWindow };
+            settingsWindow.Closed += (_, _) => MainWindow.SettingsWnd = null;
+            MainWindow.SettingsWnd = settingsWindow;
+            settingsWindow.Show(SettingsWindow.SettingsWindowOpenMode.ModeGeneral);
         }
 
         public static void AppCheckUpdate(bool silentMode, bool showBalloon)
