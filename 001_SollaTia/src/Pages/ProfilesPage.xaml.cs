@@ -61,6 +61,12 @@ namespace SollaTia.Pages
                 return;
             }
 
+            // A list reload selects the edited profile again; its editor stays open.
+            if (_wireSockProfileView != null && (ListBoxProfiles.SelectedItem as ProfileItem)?.Name == _viewModel.SelectedProfile)
+            {
+                return;
+            }
+
             // Leaving an editor with unsaved changes asks first; a no puts the selection back.
             if (_wireSockProfileView is { ConfigUpdated: true } &&
                 MessageBoxEx.Show(Properties.Resources.xstrQuestionDiscardAndClose1, ApplicationEx.ProductName, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
