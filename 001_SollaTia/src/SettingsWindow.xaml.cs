@@ -27,6 +27,7 @@ namespace SollaTia
             TabGeneral.Content = Host(new GeneralSettingsPage());
             TabNetwork.Content = Host(_networkSettingsPage);
             TabSecurity.Content = Host(new SecuritySettingsPage());
+            TabProfiles.Content = Host(new ProfilesPage());
             TabLicense.Content = Host(new LicensePage(this));
 
             Closed += (_, _) =>
