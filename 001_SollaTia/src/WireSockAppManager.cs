@@ -7,6 +7,7 @@ using WireSock.Core.Native;
 using SollaTia.ACL;
 using SollaTia.Controls.MsgBoxEx;
 using SollaTia.Events;
+using SollaTia.Pages;
 using static SollaTia.Logger.CommonLoggers;
 using SollaTia.Properties;
 using SollaTia.ZaltaVan;
@@ -327,6 +328,15 @@ namespace SollaTia
 
         public void OnShowFeedback(object sender)
         {
+            new Window
+            {
+                Owner = MainWindow,
+                Title = Resources.xstrFeedback,
+                Width = 480,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new FeedbackPage()
+            }.ShowDialog();
         }
 
         public void OnShowSettingWindow(object sender)

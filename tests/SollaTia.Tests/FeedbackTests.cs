@@ -1,0 +1,102 @@
+using System.IO.Compression;
+using SollaTia.Feedback;
+using SollaTia.ZaltaVan;
+using WireSock.Core.Native;
+using Xunit;
+
+namespace SollaTia.Tests;
+
+/// <summary>
+/// The client's app-data folder is moved into the service's test folder (XDG_DATA_HOME is where
+/// .NET puts LocalApplicationData here) for the time of each test.
+/// </summary>
+[Collection(ServiceTestCollection.Name)]
+public sealed class FeedbackTests : IDisposable
+{
+    private readonly ServiceFixture _service;
+    private readonly string _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public FeedbackTests(ServiceFixture service)
+    {
+        _service = service;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(service.DataFolder, "ClientData" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(Path.Combine(ApplicationEx.AppdataFolderPath, "logs"));
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
+
+    [Fact]
+    public async Task FeedbackWithLogsIsBuiltReviewedAndSentToTheOutbox()
+    {
+        var message = "Feedback " + Guid.NewGuid();
+        File.WriteAllText(Path.Combine(ApplicationEx.AppdataFolderPath, "logs", "client.log"), "client log line");
+        var manager = new FeedbackManager(new WireSockRpcAppClient()) { Name = "Tester", Email = "tester@example.com", Message = message, IncludeLogs = true };
+
+        await Step(manager, manager.BuildFeedback);
+        Assert.False(manager.IsFailed, manager.ErrorMessage);
+        Assert.Equal(100, manager.Progress);
+        await Step(manager, manager.Download);
+        using (var zip = ZipFile.OpenRead(manager.ArchivePath))
+        {
+            using var reader = new StreamReader(zip.Entries.Single(entry => entry.FullName.EndsWith("logs/client.log")).Open());
+            Assert.Equal("client log line", reader.ReadToEnd());
+        }
+        await Step(manager, manager.SendFeedback);
+        Assert.False(manager.IsFailed, manager.ErrorMessage);
+        manager.Finish();
+
+        var sent = Directory.GetDirectories(Path.Combine(_service.DataFolder, "Outbox"))
+            .Single(folder => File.ReadAllText(Path.Combine(folder, "message.txt")).Contains(message));
+        Assert.Equal(File.ReadAllBytes(manager.ArchivePath), File.ReadAllBytes(Path.Combine(sent, "feedback.zip")));
+        // Other tests of the service count the outbox.
+        Directory.Delete(sent, true);
+        File.Delete(manager.ArchivePath);
+    }
+
+    [Fact]
+    public async Task CancelledBuildEndsAsCancelled()
+    {
+        for (var i = 0; i < 5000; i++)
+        {
+            File.WriteAllText(Path.Combine(ApplicationEx.AppdataFolderPath, "logs", $"client.{i}.log"), "line");
+        }
+        var manager = new FeedbackManager(new WireSockRpcAppClient()) { IncludeLogs = true };
+        var service = new WireSockRpcAppClient();
+        var status = new FeedbackOperationStatus();
+
+        await Step(manager, async () =>
+        {
+            manager.BuildFeedback();
+            // Cancelled once the service's build is under way.
+            for (service.FeedbackGetStatus(ref status); status.Progress == 0; service.FeedbackGetStatus(ref status))
+            {
+                await Task.Delay(5);
+            }
+            manager.Cancel();
+        });
+        Assert.False(manager.IsFailed);
+        service.FeedbackGetStatus(ref status);
+        Assert.True(status.IsFinished && status.IsCanceled);
+
+        await Step(manager, manager.Download);
+        Assert.True(manager.IsFailed);
+        manager.Finish();
+        File.Delete(manager.ArchivePath);
+    }
+
+    private static async Task Step(FeedbackManager manager, Action step) => await Step(manager, () =>
+    {
+        step();
+        return Task.CompletedTask;
+    });
+
+    private static async Task Step(FeedbackManager manager, Func<Task> step)
+    {
+        var done = new TaskCompletionSource();
+        FeedbackManagerEventHandler handler = (_, _) => done.TrySetResult();
+        manager.FeedbackManagerEvent += handler;
+        await step();
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        manager.FeedbackManagerEvent -= handler;
+    }
+}
