@@ -368,6 +368,15 @@ namespace SollaTia
 
         public void OnShowFeedback(object sender)
         {
+            new Window
+            {
+                Owner = MainWindow,
+                Title = Resources.xstrFeedback,
+                Width = 480,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new FeedbackPage()
+            }.ShowDialog();
         }
 
         /// <summary>
