@@ -53,20 +53,20 @@ public sealed class FeedbackBuilder
     }
 
     /// <summary>
-    /// Returns at once; a background task zips the files of appDataDirectory (with the engine's
+    /// Returns at once; a background task zips the log files of appDataDirectory (with the engine's
     /// log) when includeLogs, and of appTempDirectory when includeDumps.
     /// </summary>
     public void Build(bool includeLogs, bool includeDumps, string appDataDirectory, string appTempDirectory)
     {
         Start();
-        var folders = new List<(string Entry, string Path)>();
+        var folders = new List<(string Entry, string Path, string Pattern)>();
         if (includeLogs && Directory.Exists(appDataDirectory))
         {
-            folders.Add(("AppData", appDataDirectory));
+            folders.Add(("AppData", appDataDirectory, "*.log"));
         }
         if (includeDumps && Directory.Exists(appTempDirectory))
         {
-            folders.Add(("AppTemp", appTempDirectory));
+            folders.Add(("AppTemp", appTempDirectory, "*"));
         }
         var cancel = new CancellationTokenSource();
         lock (_lock)
@@ -116,12 +116,12 @@ public sealed class FeedbackBuilder
         SetStatus(Status with { Progress = 100, Finished = true });
     }
 
-    private void Zip(List<(string Entry, string Path)> folders, bool includeLogs, CancellationToken cancel)
+    private void Zip(List<(string Entry, string Path, string Pattern)> folders, bool includeLogs, CancellationToken cancel)
     {
         try
         {
             var files = folders
-                .SelectMany(folder => Directory.EnumerateFiles(folder.Path, "*", SearchOption.AllDirectories)
+                .SelectMany(folder => Directory.EnumerateFiles(folder.Path, folder.Pattern, SearchOption.AllDirectories)
                     .Select(file => (Entry: folder.Entry + "/" + Path.GetRelativePath(folder.Path, file).Replace('\\', '/'), File: file)))
                 .ToList();
             using (var archive = ZipFile.Open(ArchivePath, ZipArchiveMode.Create))

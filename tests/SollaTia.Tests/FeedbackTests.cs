@@ -61,21 +61,16 @@ public sealed class FeedbackTests : IDisposable
             File.WriteAllText(Path.Combine(ApplicationEx.AppdataFolderPath, "logs", $"client.{i}.log"), "line");
         }
         var manager = new FeedbackManager(new WireSockRpcAppClient()) { IncludeLogs = true };
-        var service = new WireSockRpcAppClient();
-        var status = new FeedbackOperationStatus();
 
-        await Step(manager, async () =>
+        // Cancelled at once: the cancel reaches the service as soon as its build has started.
+        await Step(manager, () =>
         {
             manager.BuildFeedback();
-            // Cancelled once the service's build is under way.
-            for (service.FeedbackGetStatus(ref status); status.Progress == 0; service.FeedbackGetStatus(ref status))
-            {
-                await Task.Delay(5);
-            }
             manager.Cancel();
         });
         Assert.False(manager.IsFailed);
-        service.FeedbackGetStatus(ref status);
+        var status = new FeedbackOperationStatus();
+        new WireSockRpcAppClient().FeedbackGetStatus(ref status);
         Assert.True(status.IsFinished && status.IsCanceled);
 
         await Step(manager, manager.Download);

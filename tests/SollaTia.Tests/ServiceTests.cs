@@ -7,6 +7,10 @@ using WireSockGrpcAPI;
 using Xunit;
 using ZaltaVan.Engine;
 
+// The tests share process-wide state (the service's pipe names, environment variables, the
+// user's settings file), so none runs beside another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SollaTia.Tests;
 
 /// <summary>
@@ -22,6 +26,9 @@ public sealed class ServiceFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable(VpnEngine.DataFolderVariable, DataFolder);
+        // Client and service share this process's thread pool here; with the pool's small start
+        // on two cores, the service's answers would wait behind the client's blocking calls.
+        ThreadPool.SetMinThreads(16, 16);
         _app = Program.CreateApp([]);
         await _app.StartAsync();
     }

@@ -92,9 +92,12 @@ namespace SollaTia.Feedback
 
         public void OpenFeedbackArchive() => Try(() => Process.Start(new ProcessStartInfo(ArchivePath) { UseShellExecute = true }));
 
+        /// <summary>
+        /// A step blocks on the service's calls, so it gets a thread of its own.
+        /// </summary>
         private void Run(Action step)
         {
-            Task.Run(() =>
+            Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -106,7 +109,7 @@ namespace SollaTia.Feedback
                     IsFailed = true;
                 }
                 _context.Post(_ => FeedbackManagerEvent?.Invoke(this, EventArgs.Empty), null);
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         private static void Try(Action action)
