@@ -41,6 +41,15 @@ namespace SollaTia
             }
         }
 
+        /// <summary>
+        /// Opens the settings on the split tunnelling section.
+        /// </summary>
+        private void SplitTunneling_Click(object sender, RoutedEventArgs e)
+        {
+            WireSockAppManager.Current.OnShowSettingWindow(this);
+            (SettingsWnd as SettingsWindow)?.Show(SettingsWindow.SettingsWindowOpenMode.ModeSplitTunneling);
+        }
+
         private void Update_Click(object sender, RoutedEventArgs e) => WireSockAppManager.AppCheckUpdate(false, false);
 
         private void UnlockNetwork_Click(object sender, RoutedEventArgs e)

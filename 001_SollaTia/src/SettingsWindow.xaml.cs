@@ -15,6 +15,7 @@ namespace SollaTia
         public enum SettingsWindowOpenMode
         {
             ModeGeneral,
+            ModeSplitTunneling,
             ModeAbout
         }
 
@@ -49,7 +50,16 @@ namespace SollaTia
         /// </summary>
         public void Show(SettingsWindowOpenMode mode)
         {
-            SettingsTabs.SelectedItem = mode == SettingsWindowOpenMode.ModeAbout ? TabAbout : TabGeneral;
+            SettingsTabs.SelectedItem = mode switch
+            {
+                SettingsWindowOpenMode.ModeAbout => TabAbout,
+                SettingsWindowOpenMode.ModeSplitTunneling => TabNetwork,
+                _ => TabGeneral
+            };
+            if (mode == SettingsWindowOpenMode.ModeSplitTunneling)
+            {
+                _networkSettingsPage.ExpandSection(NetworkSettingsSection.SectionSplitTunneling);
+            }
             Show();
             Activate();
         }

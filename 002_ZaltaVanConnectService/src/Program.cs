@@ -1,3 +1,6 @@
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using ZaltaVan.Connect.Service;
 using ZaltaVan.Connect.Service.Nlog;
@@ -23,6 +26,17 @@ public partial class Program
         builder.Services.AddHostedService<WindowsServiceShutdownHandler>();
         builder.Services.AddGrpc();
         builder.Services.AddSingleton<VpnEngine>();
+        if (OperatingSystem.IsWindows())
+        {
+            // The service runs as LocalSystem; signed-in users' clients must reach its pipes too.
+            builder.WebHost.UseNamedPipes(options =>
+            {
+                options.CurrentUserOnly = false;
+                options.PipeSecurity = new PipeSecurity();
+                options.PipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                options.PipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            });
+        }
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
             foreach (var pipeName in PipeNames)

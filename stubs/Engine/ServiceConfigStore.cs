@@ -41,13 +41,14 @@ public sealed class ServiceConfigStore
     }
 
     /// <summary>
-    /// Reads the file again; a first start makes a new instance id.
+    /// Reads the file again; a first start makes a new instance id and a log limit, without which
+    /// the client takes the configuration for a blank one and sends none back.
     /// </summary>
     public void Reload()
     {
         lock (_lock)
         {
-            var config = File.Exists(_path) ? RpcProtoServiceConfig.Parser.ParseJson(File.ReadAllText(_path)) : new RpcProtoServiceConfig();
+            var config = File.Exists(_path) ? RpcProtoServiceConfig.Parser.ParseJson(File.ReadAllText(_path)) : new RpcProtoServiceConfig { LogLimit = 10000 };
             if (!Guid.TryParse(config.InstanceID, out _))
             {
                 config.InstanceID = Guid.NewGuid().ToString();

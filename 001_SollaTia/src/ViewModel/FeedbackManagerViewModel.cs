@@ -202,6 +202,9 @@ public class FeedbackManagerViewModel : MyNotifyPropertyChanged
 	public void BuildFeedbackAction()
 	{
 		Progress = 0;
+		AppSettings.Default.FeedbackName = Name;
+		AppSettings.Default.FeedbackEmail = EMail;
+		AppSettings.Default.SaveLocal();
 
 		_feedbackManager = null;
 		_feedbackManager = new FeedbackManager(WireSockAppManager.Current.RpcAppClient)
