@@ -353,14 +353,12 @@ namespace SollaTia.ViewModel
         }
 
         /// <summary>
-        /// Reads the loaded profile into the view again, dropping the edits made since.
+        /// Shows the view again when its page is loaded anew: every binding reads and validates
+        /// its value again, and the edits are kept.
         /// </summary>
         public void Reload()
         {
-            if (_wrProfile != null)
-            {
-                LoadFromWireSockProfile(ref _wrProfile, _bNewProfile);
-            }
+            NotifyPropertyChanged(null);
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace SollaTia.Pages
         }
 
         /// <summary>
-        /// Saves the edited profile through the service: the form's fields, or the text as parsed.
+        /// Saves the edited profile through the service: the form's fields, or the text.
         /// </summary>
         public void OnSaveProfile()
         {
@@ -168,22 +168,27 @@ namespace SollaTia.Pages
                 return;
             }
 
-            if (view.ViewMode is WireSockProfileViewMode.EditText or WireSockProfileViewMode.EditNewText)
-            {
-                profile = AppManager.ProfileManager.LoadProfileFromString(view.ProfileName, view.ProfileBody);
-            }
-            else if (!view.SaveToWireSockProfile(ref profile))
+            // The text is saved as typed, comments and every peer kept.
+            var textMode = view.ViewMode is WireSockProfileViewMode.EditText or WireSockProfileViewMode.EditNewText;
+            if (!textMode && !view.SaveToWireSockProfile(ref profile))
             {
                 return;
             }
 
             try
             {
-                AppManager.ProfileManager.SaveProfile(profile);
+                if (textMode)
+                {
+                    AppManager.RpcAppClient.SetProfile(view.ProfileName, view.ProfileBody);
+                }
+                else
+                {
+                    AppManager.ProfileManager.SaveProfile(profile);
+                }
             }
             catch (Exception ex)
             {
-                AppLogger.Error($"[OnSaveProfile] {profile.ProfileName}: {ex.Message}");
+                AppLogger.Error($"[OnSaveProfile] {view.ProfileName}: {ex.Message}");
                 MessageBoxEx.Show(Properties.Resources.xstrErrorSave + "\n" + ex.Message, ApplicationEx.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -191,7 +196,7 @@ namespace SollaTia.Pages
             // The editor is closed first, so the list reload that follows asks nothing.
             ShowSelection();
             AppManager.ReloadProfiles();
-            AppManager.OnProfileUpdated(profile.ProfileName);
+            AppManager.OnProfileUpdated(view.ProfileName);
         }
 
         public void OnDiscardAndCloseEditPage()
@@ -256,7 +261,7 @@ namespace SollaTia.Pages
                 return;
             }
 
-            if (AppManager.ProfileManager.ProfileExists(newName))
+            if (!newName.Equals(name, StringComparison.OrdinalIgnoreCase) && AppManager.ProfileManager.ProfileExists(newName))
             {
                 MessageBoxEx.Show(string.Format(Properties.Resources.xstrProfileExistFormat, newName), ApplicationEx.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

@@ -757,6 +757,7 @@ namespace SollaTia.ViewModel
 
         private void OnServiceConnectionEventHandler(WireSockServiceEventArgs eventArgs)
         {
+            IsManagementServiceRunning = eventArgs.Connected;
             if (eventArgs.Connected)
             {
                 IsWindowLoaderVisible = false;

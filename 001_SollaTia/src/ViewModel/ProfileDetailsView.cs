@@ -82,6 +82,7 @@ namespace SollaTia.ViewModel
         protected void OnConnectionStateChanged(object? sender, ConnectionStateEventArgs e)
         {
             NotifyPropertyChanged(nameof(ProfileStatus));
+            NotifyPropertyChanged(nameof(CanRemove));
         }
 
         protected void OnActiveProfileChanged(object? sender, ActiveProfileEventArgs e)
