@@ -48,8 +48,6 @@ public sealed class FeedbackTests : IDisposable
         var sent = Directory.GetDirectories(Path.Combine(_service.DataFolder, "Outbox"))
             .Single(folder => File.ReadAllText(Path.Combine(folder, "message.txt")).Contains(message));
         Assert.Equal(File.ReadAllBytes(manager.ArchivePath), File.ReadAllBytes(Path.Combine(sent, "feedback.zip")));
-        // Other tests of the service count the outbox.
-        Directory.Delete(sent, true);
         File.Delete(manager.ArchivePath);
     }
 

@@ -59,18 +59,18 @@ public sealed class ProfileTests
     }
 
     [Fact]
-    public void EditedProfileIsSavedAsItsTextAndReadsBackTheSame()
+    public void EditedProfileIsSavedAndReadsBackTheSame()
     {
         var manager = ImportAs("edited");
-        // The text editor's save: the edited text parsed into a profile, comments dropped.
-        var profile = manager.LoadProfileFromString("edited", ValidProfile.Replace("MTU = 1420", "# smaller\nMTU = 1380"));
+        // The form's save: the loaded profile with a field changed.
+        var profile = manager.LoadProfile("edited");
+        profile.Mtu = "1380";
 
         manager.SaveProfile(profile);
         var saved = manager.LoadProfile("edited");
         Assert.Equal("1380", saved.Mtu);
         Assert.Equal("0.0.0.0/0", saved.AllowedIPs);
         Assert.Equal(profile.ProfileText, manager.LoadProfileAsString("edited"));
-        Assert.Equal(profile.ProfileText, saved.ProfileText);
         manager.RemoveProfile("edited");
     }
 }

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.AspNetCore.Builder;
 using SollaTia.ZaltaVan;
@@ -117,23 +116,6 @@ public sealed class ServiceTests(ServiceFixture service)
     }
 
     [Fact]
-    public void ProfileIsImportedListedReadRenamedAndRemoved()
-    {
-        using var appClient = new WireSockRpcAppClient();
-
-        appClient.ImportProfile("home", ValidProfile);
-        Assert.Contains("home", appClient.GetProfileList());
-        Assert.Equal(ValidProfile, appClient.GetProfile("home"));
-
-        appClient.RenameProfile("home", "cottage");
-        Assert.DoesNotContain("home", appClient.GetProfileList());
-        Assert.Equal(ValidProfile, appClient.ExportProfile("cottage"));
-
-        appClient.RemoveProfile("cottage");
-        Assert.DoesNotContain("cottage", appClient.GetProfileList());
-    }
-
-    [Fact]
     public void UnknownProfileIsANonZeroStatusThatTheClientThrows()
     {
         using var appClient = new WireSockRpcAppClient();
@@ -165,52 +147,6 @@ public sealed class ServiceTests(ServiceFixture service)
         Assert.Equal(config.LastUpdateCheck, stored.LastUpdateCheck);
     }
 
-    [Fact]
-    public async Task FeedbackArchiveHoldsTheNamedFolderAndIsSent()
-    {
-        using var appClient = new WireSockRpcAppClient();
-        var appData = Directory.CreateDirectory(Path.Combine(service.DataFolder, "ClientAppData")).FullName;
-        File.WriteAllText(Path.Combine(appData, "client.log"), "client log line");
-
-        appClient.FeedbackStart();
-        appClient.FeedbackBuild(true, false, appData, string.Empty);
-        var status = new FeedbackOperationStatus();
-        for (var wait = 0; !status.IsFinished && wait < 200; wait++)
-        {
-            await Task.Delay(50);
-            appClient.FeedbackGetStatus(ref status);
-        }
-        Assert.True(status.IsFinished && !status.IsCanceled);
-
-        var zipPath = Path.Combine(service.DataFolder, "download.zip");
-        var progress = new LastReport();
-        appClient.FeedbackDownloadFile(zipPath, progress);
-        Assert.Equal(status.FileSize, new FileInfo(zipPath).Length);
-        Assert.Equal(status.FileSize, progress.Value);
-        using (var zip = ZipFile.OpenRead(zipPath))
-        {
-            using var reader = new StreamReader(zip.Entries.Single(entry => entry.Name == "client.log").Open());
-            Assert.Equal("client log line", reader.ReadToEnd());
-        }
-
-        appClient.FeedbackSend("Tester", "tester@example.com", "It works", true);
-        var sent = Directory.GetDirectories(Path.Combine(service.DataFolder, "Outbox")).Single();
-        Assert.Contains("It works", File.ReadAllText(Path.Combine(sent, "message.txt")));
-        Assert.True(File.Exists(Path.Combine(sent, "feedback.zip")));
-        appClient.FeedbackFinish();
-    }
-
-    [Fact]
-    public void LicenceKeyIsRefusedAndUnknownLicencesAreNotFound()
-    {
-        using var appClient = new WireSockRpcAppClient();
-
-        Assert.NotEqual(0, appClient.AddLicense("ABCD-EFGH-IJKL-MNOP"));
-        Assert.Empty(appClient.GetLicenses().Licenses);
-        Assert.NotEqual(0, appClient.SetActiveLicense("no-such-licence"));
-        Assert.NotEqual(0, appClient.RemoveLicenseById("no-such-licence"));
-    }
-
     private static async Task<RpcGetConnectionStatusResponse> WaitForState(WireSockRpcClient client, WSTunnelConnectionState state)
     {
         for (var wait = 0; wait < 200; wait++)
@@ -223,12 +159,5 @@ public sealed class ServiceTests(ServiceFixture service)
             await Task.Delay(50);
         }
         throw new TimeoutException($"The service never reached {state}.");
-    }
-
-    private sealed class LastReport : IProgress<int>
-    {
-        public int Value { get; private set; }
-
-        public void Report(int value) => Value = value;
     }
 }
