@@ -1,6 +1,7 @@
 // Stand-in for the VPN engine: the one tunnel. It carries no traffic; it checks the profile,
-// moves through the wire states, counts the time since it connected and keeps the kill switch's
-// network lock as a flag.
+// moves through the wire states, holding Connecting (the handshake) and Disconnecting (the
+// teardown) for a while as a real tunnel does, counts the time since it connected and keeps the
+// kill switch's network lock as a flag.
 namespace ZaltaVan.Engine;
 
 /// <summary>
@@ -23,6 +24,12 @@ public sealed class Tunnel
 {
     public const int ErrorProfileNotFound = 2;
     public const int ErrorInvalidProfile = 13;
+
+    /// <summary>
+    /// How long the handshake (Connecting) and the teardown (Disconnecting) take, long enough for
+    /// the client's 300 ms status poll to see both.
+    /// </summary>
+    public const int TransitionMilliseconds = 1000;
 
     private readonly ProfileStore _profiles;
     private readonly ServiceConfigStore _config;
@@ -54,8 +61,8 @@ public sealed class Tunnel
     }
 
     /// <summary>
-    /// Returns at once in Connecting; a background task then moves to Connected, or to Failed
-    /// when the profile is missing or does not parse.
+    /// Returns at once in Connecting; after the handshake a background task moves to Connected,
+    /// or to Failed when the profile is missing or does not parse.
     /// </summary>
     public void Connect(string profile)
     {
@@ -66,12 +73,16 @@ public sealed class Tunnel
             _lastError = 0;
         }
         _log.Write($"Connecting profile '{profile}'");
-        Task.Run(() => Establish(profile));
+        Task.Run(async () =>
+        {
+            await Task.Delay(TransitionMilliseconds);
+            Establish(profile);
+        });
     }
 
     /// <summary>
-    /// Returns at once in Disconnecting; a background task then moves to Disconnected and
-    /// connects reconnectProfile when one is given.
+    /// Returns at once in Disconnecting; after the teardown a background task moves to
+    /// Disconnected and connects reconnectProfile when one is given.
     /// </summary>
     public void Disconnect(string reconnectProfile)
     {
@@ -95,8 +106,9 @@ public sealed class Tunnel
             return;
         }
         _log.Write($"Disconnecting profile '{profile}'");
-        Task.Run(() =>
+        Task.Run(async () =>
         {
+            await Task.Delay(TransitionMilliseconds);
             lock (_lock)
             {
                 if (_state != TunnelState.Disconnecting)

@@ -22,6 +22,12 @@ public sealed class VpnEngine
         Tunnel = new Tunnel(Profiles, Config, Log);
         Feedback = new FeedbackBuilder(Path.Combine(DataFolder, "Feedback"), Path.Combine(DataFolder, "Outbox"), Log);
         Licenses = new LicenseStore(Path.Combine(DataFolder, "Licenses"), Log);
+        // The service's auto-connect: the stored active profile, on the control pipe's own path.
+        var config = Config.Get();
+        if (config.AutoConnect && !string.IsNullOrEmpty(config.ActiveConfig))
+        {
+            Tunnel.Connect(config.ActiveConfig);
+        }
     }
 
     public string DataFolder { get; }

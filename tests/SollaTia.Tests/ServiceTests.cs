@@ -147,6 +147,30 @@ public sealed class ServiceTests(ServiceFixture service)
         Assert.Equal(config.LastUpdateCheck, stored.LastUpdateCheck);
     }
 
+    [Fact]
+    public async Task AutoConnectConnectsTheActiveProfileWhenTheEngineStarts()
+    {
+        Environment.SetEnvironmentVariable(VpnEngine.DataFolderVariable, Path.Combine(service.DataFolder, "AutoConnect"));
+        try
+        {
+            var stopped = new VpnEngine();
+            stopped.Profiles.Set("office", ValidProfile);
+            stopped.Config.Set(new RpcProtoServiceConfig { AutoConnect = true, ActiveConfig = "office" });
+
+            var started = new VpnEngine();
+            for (var wait = 0; wait < 200 && started.Tunnel.Status.State != TunnelState.Connected; wait++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal(TunnelState.Connected, started.Tunnel.Status.State);
+            Assert.Equal("office", started.Tunnel.Status.Profile);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(VpnEngine.DataFolderVariable, service.DataFolder);
+        }
+    }
+
     private static async Task<RpcGetConnectionStatusResponse> WaitForState(WireSockRpcClient client, WSTunnelConnectionState state)
     {
         for (var wait = 0; wait < 200; wait++)

@@ -171,6 +171,49 @@ namespace SollaTia.Pages
             }
         }
 
+        private void Button_ClickAllowedAppAdd(object sender, RoutedEventArgs e) => _wireSockProfileView?.AllowedAppAdd(_wireSockProfileView.AllowedApp);
+
+        private void Button_ClickAllowedAppDelete(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedApps, index => _wireSockProfileView?.AllowedAppDelete(index));
+
+        private void Button_ClickAllowedAppMoveUp(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedApps, index => _wireSockProfileView?.AllowedAppMoveUp(index));
+
+        private void Button_ClickAllowedAppMoveDown(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedApps, index => _wireSockProfileView?.AllowedAppMoveDown(index));
+
+        private void Button_ClickDisallowedAppAdd(object sender, RoutedEventArgs e) => _wireSockProfileView?.DisallowedAppAdd(_wireSockProfileView.DisallowedApp);
+
+        private void Button_ClickDisallowedAppDelete(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedApps, index => _wireSockProfileView?.DisallowedAppDelete(index));
+
+        private void Button_ClickDisallowedAppMoveUp(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedApps, index => _wireSockProfileView?.DisallowedAppMoveUp(index));
+
+        private void Button_ClickDisallowedAppMoveDown(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedApps, index => _wireSockProfileView?.DisallowedAppMoveDown(index));
+
+        private void Button_ClickAllowedAddressAdd(object sender, RoutedEventArgs e) => _wireSockProfileView?.AllowedAddressAdd(_wireSockProfileView.AllowedIP);
+
+        private void Button_ClickAllowedAddressDelete(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedIPs, index => _wireSockProfileView?.AllowedAddressDelete(index));
+
+        private void Button_ClickAllowedAddressMoveUp(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedIPs, index => _wireSockProfileView?.AllowedAddressMoveUp(index));
+
+        private void Button_ClickAllowedAddressMoveDown(object sender, RoutedEventArgs e) => OnSelectedIndex(LbAllowedIPs, index => _wireSockProfileView?.AllowedAddressMoveDown(index));
+
+        private void Button_ClickDisallowedAddressAdd(object sender, RoutedEventArgs e) => _wireSockProfileView?.DisallowedAddressAdd(_wireSockProfileView.DisallowedIP);
+
+        private void Button_ClickDisallowedAddressDelete(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedIPs, index => _wireSockProfileView?.DisallowedAddressDelete(index));
+
+        private void Button_ClickDisallowedAddressMoveUp(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedIPs, index => _wireSockProfileView?.DisallowedAddressMoveUp(index));
+
+        private void Button_ClickDisallowedAddressMoveDown(object sender, RoutedEventArgs e) => OnSelectedIndex(LbDisallowedIPs, index => _wireSockProfileView?.DisallowedAddressMoveDown(index));
+
+        /// <summary>
+        /// Remove, Up and Down act on the list's selected entry; with none selected they do nothing.
+        /// </summary>
+        private static void OnSelectedIndex(ListBox listBox, Action<int> action)
+        {
+            if (listBox.SelectedIndex >= 0)
+            {
+                action(listBox.SelectedIndex);
+            }
+        }
+
         protected void OnSettingsUpdated(object sender, SettingsUpdateEventArgs e)
         {
             if (e.Name == "Culture")

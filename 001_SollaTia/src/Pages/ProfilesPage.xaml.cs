@@ -105,13 +105,15 @@ namespace SollaTia.Pages
                 try
                 {
                     _profileDetailsView.OnSelectionChanged(AppManager.ProfileManager.LoadProfile(_viewModel.SelectedProfile), _viewModel.SelectedItem.IsActive);
+                    ProfileFrame.Navigate(_profileDetailsPage);
                 }
                 catch (Exception ex)
                 {
+                    // Neither the details of the profile selected before nor a closed editor stay shown.
+                    ProfileFrame.Content = null;
                     AppLogger.Error($"[ShowSelection] {_viewModel.SelectedProfile}: {ex.Message}");
                     MessageBoxEx.Show(Properties.Resources.xstrFailedToLoadProfile + "\n" + ex.Message, ApplicationEx.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-                ProfileFrame.Navigate(_profileDetailsPage);
             }
             else if (_viewModel.IsImportSelected || _viewModel.ProfilesCount == 0)
             {
