@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using FluentScheduler;
 using Microsoft.Win32;
 using WireSock.Core;
@@ -351,7 +352,7 @@ namespace SollaTia
         {
             if (_logsWindow == null)
             {
-                _logsWindow = new Window
+                _logsWindow = Themed(new Window
                 {
                     Owner = MainWindow,
                     Title = Resources.xstrLogs,
@@ -359,7 +360,7 @@ namespace SollaTia
                     Width = 800,
                     Height = 500,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
-                };
+                });
                 _logsWindow.Closed += (_, _) => _logsWindow = null;
                 _logsWindow.Show();
             }
@@ -368,7 +369,7 @@ namespace SollaTia
 
         public void OnShowFeedback(object sender)
         {
-            new Window
+            Themed(new Window
             {
                 Owner = MainWindow,
                 Title = Resources.xstrFeedback,
@@ -376,7 +377,17 @@ namespace SollaTia
                 SizeToContent = SizeToContent.Height,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new FeedbackPage()
-            }.ShowDialog();
+            }).ShowDialog();
+        }
+
+        /// <summary>
+        /// Windows made here take the theme's brushes, as the windows in XAML do.
+        /// </summary>
+        private static Window Themed(Window window)
+        {
+            window.SetResourceReference(Control.BackgroundProperty, "WindowBackgroundBrush");
+            window.SetResourceReference(Control.ForegroundProperty, "WindowForegroundBrush");
+            return window;
         }
 
         /// <summary>
@@ -455,8 +466,8 @@ namespace SollaTia
         }
 
         /// <summary>
-        /// A check that did not fail is the last check; a newer version shows in the main window;
-        /// an installer that passed validation is started (bRestart).
+        /// A check that did not fail is the last check; a newer version shows in the main window
+        /// and, for a check that asked for a balloon, in the tray; an installer that passed validation is started (bRestart).
         /// </summary>
         private static void OnUpdateCheckComplete(object sender, bool bRestart)
         {
@@ -468,6 +479,10 @@ namespace SollaTia
             if (Current.MainWindow?.DataContext is MainWindowViewModel viewModel)
             {
                 viewModel.IsAppUpdateAvailable = _updateManager.UpdateAvailable;
+            }
+            if (_updateManager.ShowBalloon && _updateManager.UpdateAvailable && AppSettings.Default.UpdateNotification)
+            {
+                Current.MainWindow?.ShowTrayNotification(Resources.xstrNewVersionAvailable);
             }
             if (bRestart)
             {
