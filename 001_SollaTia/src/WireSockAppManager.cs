@@ -467,7 +467,8 @@ namespace SollaTia
 
         /// <summary>
         /// A check that did not fail is the last check; a newer version shows in the main window
-        /// and, for a check that asked for a balloon, in the tray; an installer that passed validation is started (bRestart).
+        /// and, for a check that asked for a balloon, in the tray; an installer that passed
+        /// validation is started (bRestart).
         /// </summary>
         private static void OnUpdateCheckComplete(object sender, bool bRestart)
         {
