@@ -76,6 +76,8 @@ namespace SollaTia
                 {
                     string? nextLineText = _document?.GetText(nextLine.Offset, nextLine.Length).Trim();
 
+                    RemoveMarker(nextLine.Offset, nextLine.Length);
+
                     ProcessLine(nextLine.LineNumber - 1, nextLineText, nextLine.Offset, nextLine.Length);
                 }
             }

@@ -411,18 +411,12 @@ namespace SollaTia
         /// </summary>
         private static bool IsWpfFreezableHandlerException(Exception ex)
         {
-            // The type test also matches derived argument exceptions, narrowed by the message and
-            // the frame below.
+            // The type test also matches derived argument exceptions, narrowed by the frame below.
             if (ex is not ArgumentException ae) return false;
-            // The message test accepts only English or Russian wording; in any other UI language
-            // the Freezable frame alone does not qualify.
-            var message = ae.Message ?? string.Empty;
             var stackTrace = ae.StackTrace ?? string.Empty;
 
             // Exception message is localized; the reliable signal is the WPF frame in the stack trace.
-            return (message.Contains("handler", StringComparison.OrdinalIgnoreCase) ||
-                    message.Contains("Обработчик", StringComparison.OrdinalIgnoreCase)) &&
-                   stackTrace.Contains("Freezable.HandlerRemove", StringComparison.Ordinal);
+            return stackTrace.Contains("Freezable.HandlerRemove", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -467,7 +461,7 @@ namespace SollaTia
             // OutOfMemoryException, and the fallback logs the same line without them.
             try
             {
-                Process currentProcess = Process.GetCurrentProcess();
+                using Process currentProcess = Process.GetCurrentProcess();
                 AppLogger.Warn(
                     $"[{source}] Type={ex.GetType().FullName}; Message={ex.Message}; " +
                     $"CurrentCulture={CultureInfo.CurrentCulture.Name}; CurrentUICulture={CultureInfo.CurrentUICulture.Name}; " +
@@ -528,7 +522,7 @@ namespace SollaTia
 
             try
             {
-                Process currentProcess = Process.GetCurrentProcess();
+                using Process currentProcess = Process.GetCurrentProcess();
                 AppLogger.Error(
                     $"[DispatcherUnhandledException] HandleCount={currentProcess.HandleCount} " +
                     $"WorkingSet={currentProcess.WorkingSet64} PrivateMemory={currentProcess.PrivateMemorySize64}");

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using SollaTia.CrashDump;
+using SollaTia.Extensions;
 using SollaTia.Feedback;
 using SollaTia.ZaltaVan;
 using WireSock.Core.Native;
@@ -75,6 +77,45 @@ public sealed class FeedbackTests : IDisposable
         Assert.True(manager.IsFailed);
         manager.Finish();
         File.Delete(manager.ArchivePath);
+    }
+
+    [Fact]
+    public void NoDumpFolderMeansNoDumpToAttach() => Assert.Equal(string.Empty, CrashDumpManager.GetFirstDump());
+
+    [Fact]
+    public void ArchivesKeepTheirFoldersAndExtractOverOlderFiles()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        foreach (var folder in new[] { "logs/a", "logs/b", "dumps" })
+        {
+            Directory.CreateDirectory(Path.Combine(source, folder));
+            File.WriteAllText(Path.Combine(source, folder, "x.txt"), folder);
+        }
+        var progress = new Progress<double>();
+        var single = Path.Combine(source, "one.zip");
+        ZipFileWithProgress.CreateFromDirectory(Path.Combine(source, "logs"), single, progress);
+        var several = Path.Combine(source, "several.zip");
+        ZipFileWithProgress.CreateFromDirectoryList([Path.Combine(source, "logs"), Path.Combine(source, "dumps")], several, progress);
+
+        static string[] Names(string path)
+        {
+            using var zip = ZipFile.OpenRead(path);
+            return zip.Entries.Select(e => e.FullName).Order().ToArray();
+        }
+        Assert.Equal(["a/x.txt", "b/x.txt"], Names(single));
+        Assert.Equal(["dumps/x.txt", "logs/a/x.txt", "logs/b/x.txt"], Names(several));
+
+        // An archive with a folder entry, extracted over a longer file of the same name.
+        using (var zip = ZipFile.Open(several, ZipArchiveMode.Update))
+            zip.CreateEntry("empty/");
+        var target = Path.Combine(source, "out");
+        Directory.CreateDirectory(Path.Combine(target, "dumps"));
+        File.WriteAllText(Path.Combine(target, "dumps", "x.txt"), "an older and longer file");
+        ZipFileWithProgress.ExtractToDirectory(several, target, progress);
+        Assert.Equal("dumps", File.ReadAllText(Path.Combine(target, "dumps", "x.txt")));
+        Assert.Equal("logs/b", File.ReadAllText(Path.Combine(target, "logs", "b", "x.txt")));
+        Assert.True(Directory.Exists(Path.Combine(target, "empty")));
+        Directory.Delete(source, true);
     }
 
     private static async Task Step(FeedbackManager manager, Action step) => await Step(manager, () =>

@@ -52,8 +52,9 @@ namespace SollaTia.Autorun
                 // Win32_ComputerSystem.UserName is the user logged on at the console, not the
                 // account this process runs under. If the query returns no rows, First() throws
                 // and the catch below handles it.
-                var processQuery = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-                string userName = (string)processQuery.Get().Cast<ManagementBaseObject>().First()["UserName"];
+                using var processQuery = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                using var computerSystems = processQuery.Get();
+                string userName = (string)computerSystems.Cast<ManagementBaseObject>().First()["UserName"];
                 using (var taskService = new TaskService())
                 {
                     TaskDefinition taskDefinition = taskService.NewTask();
@@ -115,10 +116,18 @@ namespace SollaTia.Autorun
             try
             {
                 string shortcutTarget = ApplicationEx.AppFullPath;
+                // As for the scheduled task, a running path that is not an .exe points the
+                // shortcut at the same-named .exe beside it.
+                if (!shortcutTarget.EndsWith(".exe"))
+                {
+                    string name = System.IO.Path.GetFileNameWithoutExtension(shortcutTarget);
+                    string dir = System.IO.Path.GetDirectoryName(shortcutTarget);
+                    if (dir != null)
+                        shortcutTarget = System.IO.Path.Combine(dir, name + ".exe");
+                }
                 string startupDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
                 string linkPath = Path.Combine(startupDirectory, ApplicationEx.AppName + ".lnk");
-                // The shortcut file name must match the name checked and deleted elsewhere. The
-                // target is AppFullPath unchanged, with no .exe rewrite.
+                // The shortcut file name must match the name checked and deleted elsewhere.
                 using (var link = new ShellLink())
                 {
                     link.TargetPath = shortcutTarget;

@@ -31,7 +31,7 @@ namespace SollaTia.Common
                 // instead of returning silently.
                 if (CommonFileDialog.IsPlatformSupported)
                 {
-                    var dialog = new CommonOpenFileDialog();
+                    using var dialog = new CommonOpenFileDialog();
                     dialog.EnsureReadOnly = true;
                     dialog.IsFolderPicker = true;
                     dialog.AllowNonFileSystemItems = true;
@@ -83,7 +83,7 @@ namespace SollaTia.Common
             {
                 if (CommonFileDialog.IsPlatformSupported)
                 {
-                    var dialog = new CommonOpenFileDialog();
+                    using var dialog = new CommonOpenFileDialog();
                     dialog.EnsureReadOnly = true;
                     dialog.IsFolderPicker = false;
                     dialog.AllowNonFileSystemItems = true;

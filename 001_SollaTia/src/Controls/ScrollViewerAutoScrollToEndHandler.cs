@@ -8,7 +8,7 @@ public class ScrollViewerAutoScrollToEndHandler : DependencyObject, IDisposable
 {
     private readonly ScrollViewer _mScrollViewer;
 
-    private bool _mDoScroll;
+    private bool _mDoScroll = true;
 
     /// <summary>
     ///     Creates a new handler that keeps the given scroll viewer scrolled to its end.
@@ -28,9 +28,10 @@ public class ScrollViewerAutoScrollToEndHandler : DependencyObject, IDisposable
 
     private void ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
-        // Only extent changes refresh the flag. Being within 5 units counts as at the end: an
-        // offset of 195 against a scrollable height of 198 gives 3.
-        if (e.ExtentHeightChange != 0)
+        // Only scrolls that leave the extent unchanged (the user's own) refresh the flag, so new
+        // items keep the flag they found. Being within 5 units counts as at the end: an offset of
+        // 195 against a scrollable height of 198 gives 3.
+        if (e.ExtentHeightChange == 0)
         {
             // Calculate the distance between the vertical scroll bar and the end of the scrollable area.
             _mDoScroll = Math.Abs(_mScrollViewer.VerticalOffset - _mScrollViewer.ScrollableHeight) < 5;

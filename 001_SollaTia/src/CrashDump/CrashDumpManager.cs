@@ -64,7 +64,11 @@ public static class CrashDumpManager
     public static string GetFirstDump()
     {
         var retVal = string.Empty;
-        // The folder is not checked first, unlike in CleanupOldDumps.
+        // As in CleanupOldDumps, a folder never created holds no dumps.
+        if (!Directory.Exists(ApplicationEx.AppDumpFolderPath))
+        {
+            return retVal;
+        }
         var dumpsList = new DirectoryInfo(ApplicationEx.AppDumpFolderPath)
             .GetFiles("*", SearchOption.AllDirectories).OrderByDescending(f => f.CreationTime).ToList();
         if (dumpsList.Count > 0)

@@ -35,10 +35,9 @@ internal static class ZipFileWithProgress
         {
             foreach (var file in list)
             {
-                // Only the bare file name becomes the entry name, so subfolder structure is
-                // flattened and two files with the same name in different folders yield duplicate
-                // entries.
-                string entryPath = Path.GetFileName(file.FullName);
+                // The entry name is the path below the source folder, with '/' between folders, so
+                // same-named files in different subfolders stay apart.
+                string entryPath = Path.GetRelativePath(sourceDirectoryName, file.FullName).Replace(Path.DirectorySeparatorChar, '/');
 
                 var archiveEntry = archive.CreateEntry(entryPath);
                 archiveEntry.LastWriteTime = file.LastWriteTime;
@@ -73,14 +72,19 @@ internal static class ZipFileWithProgress
     public static void CreateFromDirectoryList(List<string> sourceDirectories, string destinationArchiveFileName, IProgress<double> progress, CancellationToken cancelToken = default)
     {
         List<FileInfo> list = new List<FileInfo>();
+        var entryPaths = new Dictionary<FileInfo, string>();
 
         // Files from all folders are gathered before any packing so the total size, and with it
         // the progress ratio, covers every folder.
         foreach (var dir in sourceDirectories)
         {
             //Get the list with all subdirectory files in the source directory
-            var _list = new DirectoryInfo(Path.GetFullPath(dir)).GetFiles("*", System.IO.SearchOption.AllDirectories);
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir));
+            var _list = new DirectoryInfo(root).GetFiles("*", System.IO.SearchOption.AllDirectories);
             list.AddRange(_list);
+            // Each file's entry name starts with its source folder's name, e.g. logs/sub/a.txt.
+            foreach (var f in _list)
+                entryPaths[f] = Path.GetRelativePath(Path.GetDirectoryName(root), f.FullName).Replace(Path.DirectorySeparatorChar, '/');
         }
 
         //Calculate the files size total
@@ -92,9 +96,9 @@ internal static class ZipFileWithProgress
         {
             foreach (var file in list)
             {
-                // Entry names drop the source folder, so same-named files from different folders
-                // become separate entries with identical names.
-                string entryPath = Path.GetFileName(file.FullName);
+                // Entry names keep the source folder and the path below it, so same-named files
+                // from different folders stay apart.
+                string entryPath = entryPaths[file];
 
                 var archiveEntry = archive.CreateEntry(entryPath);
                 archiveEntry.LastWriteTime = file.LastWriteTime;
@@ -184,7 +188,7 @@ internal static class ZipFileWithProgress
         if (!string.IsNullOrEmpty(sourceDirectoryName))
         {
             //Get the size of the directory before packing it
-            sourceDirectoryName = Path.GetFullPath(sourceDirectoryName);
+            sourceDirectoryName = Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourceDirectoryName));
             // This replaces the empty list from above, which is why the single file is added
             // afterwards and not before.
             list = new DirectoryInfo(sourceDirectoryName).GetFiles("*", System.IO.SearchOption.AllDirectories).ToList();
@@ -205,9 +209,11 @@ internal static class ZipFileWithProgress
         {
             foreach (var file in list)
             {
-                // The directory contents and the single file land side by side at the archive
-                // root.
-                string entryPath = Path.GetFileName(file.FullName);
+                // The directory contents keep their path below the directory, and the single file
+                // lands beside them at the archive root.
+                string entryPath = !string.IsNullOrEmpty(sourceDirectoryName) && file.FullName.StartsWith(sourceDirectoryName + Path.DirectorySeparatorChar)
+                    ? Path.GetRelativePath(sourceDirectoryName, file.FullName).Replace(Path.DirectorySeparatorChar, '/')
+                    : Path.GetFileName(file.FullName);
 
                 var archiveEntry = archive.CreateEntry(entryPath);
                 archiveEntry.LastWriteTime = file.LastWriteTime;
@@ -271,8 +277,14 @@ internal static class ZipFileWithProgress
                 // are created on demand.
                 Directory.CreateDirectory(Path.GetDirectoryName(destinationPath) ?? string.Empty);
 
+                // A folder entry (a name ending in '/') has just been created above and holds no
+                // data.
+                if (file.Name.Length == 0)
+                    continue;
+
+                // Create truncates an existing file, so no bytes of a longer old file remain.
                 using (Stream source = file.Open())
-                using (Stream? destination = File.OpenWrite(destinationPath))
+                using (Stream? destination = File.Create(destinationPath))
                 {
                     //Wrap the Stream with the progress stream
                     Stream progressStream = new StreamWithProgress(destination,

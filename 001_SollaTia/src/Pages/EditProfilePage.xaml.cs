@@ -58,15 +58,13 @@ namespace SollaTia.Pages
 
             Loaded += OnLoaded;
 
-            // Register for settings update event
-            AppSettings.Default.SettingsUpdated += OnSettingsUpdated;
+            // Register for settings update event, weakly, so that it does not keep the page alive
+            WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), OnSettingsUpdated);
         }
 
         // Finalizer to ensure that we don't leak memory
         ~EditProfilePage()
         {
-            // Runs only when the page is collected, so the settings subscription keeps it alive
-            // until then.
             AppSettings.Default.SettingsUpdated -= OnSettingsUpdated;
         }
 

@@ -49,7 +49,8 @@ namespace SollaTia.Pages
 
             this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
-            AppSettings.Default.SettingsUpdated += this.OnSettingsUpdated;
+            // Weakly, so that the static settings event does not keep the page alive.
+            WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), this.OnSettingsUpdated);
         }
 
         ~EditProfileWizardPage()

@@ -8,10 +8,10 @@ using SollaTia.ViewModel;
 namespace SollaTia.Pages
 {
     /// <summary>
-    /// Maps a timeout in seconds to a combo box index and back; Convert casts the value to UInt32,
-    /// so the source must hold that type.
+    /// Maps a timeout in seconds to a combo box index and back; both directions use UInt32 for the
+    /// seconds, so the source must hold that type.
     /// </summary>
-    [ValueConversionAttribute(typeof(int), typeof(int))]
+    [ValueConversionAttribute(typeof(UInt32), typeof(int))]
 
     public class AppConnectionTimeoutConverter : IValueConverter
     {
@@ -45,7 +45,7 @@ namespace SollaTia.Pages
 
         /// <summary>
         /// Index to seconds: 0 to 0, 1 to 10, 2 to 30, 3 to 60, anything else to 120; the result is
-        /// a boxed int.
+        /// a boxed UInt32, the source's type.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -59,15 +59,15 @@ namespace SollaTia.Pages
             switch (val)
             {
                 case 0:
-                    return 0;
+                    return 0u;
                 case 1:
-                    return 10;
+                    return 10u;
                 case 2:
-                    return 30;
+                    return 30u;
                 case 3:
-                    return 60;
+                    return 60u;
                 default:
-                    return 120;
+                    return 120u;
             }
         }
     }

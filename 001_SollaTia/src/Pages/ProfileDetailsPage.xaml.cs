@@ -27,20 +27,18 @@ public partial class ProfileDetailsPage : Page
         if (FlowDirection == FlowDirection.RightToLeft)
             this.FlipPageImages();
 
-        // The static settings event holds a reference to this page, so the page stays reachable
-        // while AppSettings.Default lives.
-        AppSettings.Default.SettingsUpdated += OnSettingsUpdated;
+        // A weak subscription: the static settings event does not keep this page reachable.
+        WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), OnSettingsUpdated);
         base.Loaded += OnLoaded;
     }
 
     /// <summary>
-    /// The finalizer only runs after the page is unreachable, which the static SettingsUpdated
-    /// subscription prevents.
+    /// Runs on the finalizer thread once the page is unreachable, so it touches nothing of the
+    /// page's own, which belongs to the UI thread.
     /// </summary>
     ~ProfileDetailsPage()
     {
         AppSettings.Default.SettingsUpdated -= OnSettingsUpdated;
-        base.Loaded -= OnLoaded;
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)

@@ -255,6 +255,8 @@ namespace SollaTia.Update
                             }
                             else
                             {
+                                // The installer path names the reused installer, as after a download.
+                                _tempUpdateFileName = GetTempFileName();
                                 NotifyUpdateCheckComplete();
                                 IsBusy = false;
                             }
@@ -608,18 +610,24 @@ namespace SollaTia.Update
         }
 
         /// <summary>
-        /// Closing the download window cancels any running download and ends the check.
+        /// Closing the download window cancels any running download and ends the check; a
+        /// cancelled download ends it from its own completion, so the check ends once.
         /// </summary>
         private void OnUpdateDownloadWindowCloseRequest(object sender, EventArgs e)
         {
+            bool downloading;
             lock (this)
             {
+                downloading = _updateFileDownloader != null;
                 _updateFileDownloader?.Cancel();
                 _downloadWnd = null;
             }
 
-            IsBusy = false;
-            NotifyUpdateCheckComplete();
+            if (!downloading)
+            {
+                IsBusy = false;
+                NotifyUpdateCheckComplete();
+            }
         }
 
         /// <summary>

@@ -355,10 +355,11 @@ namespace SollaTia.ViewModel
                 try
                 {
                     // The flag image is loaded from a pack resource named by the lowercase country
-                    // code. If the resource or URI is invalid, the exception is swallowed and null
-                    // is returned, and loading is tried again on the next read.
+                    // code, lowered the same way in every culture. If the resource or URI is
+                    // invalid, the exception is swallowed and null is returned, and loading is
+                    // tried again on the next read.
                     _externalIpLocationImage = new System.Windows.Media.Imaging.BitmapImage(
-                        new Uri($"pack://application:,,,/Resources/flags/{countryCode.ToLower()}.png", UriKind.RelativeOrAbsolute));
+                        new Uri($"pack://application:,,,/Resources/flags/{countryCode.ToLowerInvariant()}.png", UriKind.RelativeOrAbsolute));
                 }
                 catch (Exception) { }
                 return _externalIpLocationImage;
@@ -591,7 +592,9 @@ namespace SollaTia.ViewModel
                             // example, connecting at 10:00:00 shows the lock from 10:00:03 onward.
                             return (DateTime.Now - _connectingDateTime.Value).TotalSeconds > 3;
                         }
-                        return false;
+                        // The timer clears the time once the grace period has passed, so within
+                        // Creating no time left means the lock shows.
+                        return _connectionState == SollaTiaionState.Creating;
                     }
                     return true;
                 }
@@ -628,9 +631,8 @@ namespace SollaTia.ViewModel
 
             // The IsNetworkLockActive getter turns true after the three-second grace period on
             // time alone, and no other event would raise a change for it. This timer tick raises
-            // the notification once and then clears _connectingDateTime so it is not raised again.
-            // Clearing it also makes the getter return false for the rest of Creating unless
-            // _reconnecting or _netWorkLockWasEnabledWhenDisconnected holds.
+            // the notification once and then clears _connectingDateTime so it is not raised again;
+            // the getter keeps reporting the lock for the rest of Creating.
             if (_isNetworkLockActive && ConnectionState == SollaTiaionState.Creating)
             {
                 if (_connectingDateTime != null)
@@ -845,6 +847,10 @@ namespace SollaTia.ViewModel
                 ConnectionErrorValue = lastError;
                 return;
             }
+
+            // Every path below clears the error text, so the code is forgotten with it and the
+            // same error reported again shows again.
+            _connectionError = 0;
 
             // A tunnel event during Creating keeps the handshake text, and the generic reset below
             // is skipped. Every other path clears the error text on each tick.

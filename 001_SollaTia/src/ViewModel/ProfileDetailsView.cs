@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows;
 using WireSock.Core;
 using WireSock.Core.Extensions;
 using SollaTia.Common;
@@ -27,10 +28,10 @@ namespace SollaTia.ViewModel
         public ProfileDetailsView()
         {
             var app = WireSockAppManager.Current;
-            // Subscribes to the app-wide manager, so the manager keeps this instance reachable
-            // until the handlers are removed again.
-            app.ConnectionStateChanged += OnConnectionStateChanged;
-            app.ActiveProfileChanged += OnActiveProfileChanged;
+            // Weak subscriptions to the app-wide manager, so the manager does not keep this
+            // instance reachable and the finalizer can run.
+            WeakEventManager<WireSockAppManager, ConnectionStateEventArgs>.AddHandler(app, nameof(app.ConnectionStateChanged), OnConnectionStateChanged);
+            WeakEventManager<WireSockAppManager, ActiveProfileEventArgs>.AddHandler(app, nameof(app.ActiveProfileChanged), OnActiveProfileChanged);
 
             // Computed here with no profile yet, so only the global flags decide the first values.
             _bUseGlobalSplitTunneling = UseGlobalSplitTunneling();
@@ -142,7 +143,7 @@ namespace SollaTia.ViewModel
         {
             if (AppSettings.Default.EnableJunkPackets)
             {
-                var useGlobalSettings = true;
+                var useGlobalSettings = false;
 
                 if (AppSettings.Default.OverrideJunkPacketsSettings)
                 {
@@ -158,8 +159,7 @@ namespace SollaTia.ViewModel
                     useGlobalSettings = true;
                 }
 
-                // When neither branch above applies, useGlobalSettings keeps its initial true
-                // value.
+                // When neither branch above applies, the profile's own values are used.
                 if (useGlobalSettings)
                 {
                     return true; // use global DPI settings

@@ -95,7 +95,12 @@ public class SollaTiaionManagerRpc : IDisposable
             // block for up to those 2 seconds as well.
             if (wait && cmd.CommandProcessed != null)
             {
-                cmd.CommandProcessed.WaitOne(TimeSpan.FromSeconds(2));
+                // Released once the worker has set it; after a timeout the worker may still set
+                // it, so it is left to the finalizer then.
+                if (cmd.CommandProcessed.WaitOne(TimeSpan.FromSeconds(2)))
+                {
+                    cmd.CommandProcessed.Dispose();
+                }
             }
         }
     }
@@ -257,13 +262,18 @@ public class SollaTiaionManagerRpc : IDisposable
                             {
                                 await _zaltaVanRpcClient.DisconnectAsync(profileName2, reconnectProfile2).ConfigureAwait(false);
                             }
+                            // A failed disconnect turns Disconnecting, which would ignore a tunnel
+                            // still Connected, into Failed, so the next poll reports the service's
+                            // state.
                             catch (Grpc.Core.RpcException)
                             {
                                 /* Cannot connect to service */
+                                _connectionState = WSTunnelConnectionState.Failed;
                             }
                             catch (Exception)
                             {
                                 /* Any other error */
+                                _connectionState = WSTunnelConnectionState.Failed;
                             }
                             break;
 
@@ -395,8 +405,7 @@ public class SollaTiaionManagerRpc : IDisposable
                     }
 
                     // A jump straight from Connected to Connecting means the tunnel dropped and is
-                    // re-establishing; the event still reports Connecting, but the stored state
-                    // becomes Failed.
+                    // re-establishing; that event is ignored and the stored state becomes Failed.
                     bool bIgnoreEvent = _connectionState == WSTunnelConnectionState.Connected;
                     WSTunnelConnectionState prevState = _connectionState;
                     _connectionState = currentState;
@@ -408,10 +417,10 @@ public class SollaTiaionManagerRpc : IDisposable
                             ConnectionInfo = null;
                             // Storing Failed while the service reports Connecting leaves the two
                             // different, so the next poll runs this switch again with prevState
-                            // Failed.
+                            // Failed and reports Connecting once.
                             if (bIgnoreEvent) _connectionState = WSTunnelConnectionState.Failed;
                             bConnectionInformationAvailable = false;
-                            NotifyConnectionEvent(this, prevState, currentState);
+                            if (!bIgnoreEvent) NotifyConnectionEvent(this, prevState, currentState);
                             break;
                         case WSTunnelConnectionState.Connected:
                             ConnectionTimestamp = DateTime.Now;

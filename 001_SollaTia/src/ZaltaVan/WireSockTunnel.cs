@@ -352,7 +352,9 @@ namespace SollaTia.ZaltaVan
                         Disconnect();
                     }
                        
-                    _disposed = true;
+                    // A failed stop or drop keeps the handle, and the instance stays undisposed so
+                    // a later Dispose can release it.
+                    _disposed = _hTunnel == IntPtr.Zero;
                 }
             }
         }

@@ -46,6 +46,7 @@ namespace SollaTia.wiresock
         private WireSockTunnel _tunnel;
         private WireSockLogger.LogMessageCallback _logMessageCallback;
         private readonly AutoResetEvent _tunnelEvent;
+        private BackgroundWorker _worker;
 
         private WgbLogLevel _logLevel;
         private uint _connectTimeout;
@@ -145,14 +146,18 @@ namespace SollaTia.wiresock
             string tunnelName = wr.ProfileName;
             bool bTunnelCreated = false;
 
-            // Clears any earlier disconnect request so it cannot stop the new attempt.
+            // Clears any earlier disconnect request so it cannot stop the new attempt, and the
+            // counters of the earlier tunnel so the new rates start from its first sample.
             _bDisconnecting = false;
             _disconnectTimestamp = DateTime.MinValue;
+            TunnelStatistics = new WireSockStatistics();
 
             VirtualAdapterMode = bVirtualAdapterMode;
 
             try
             {
+                // The tunnel of an earlier connection is released before it is replaced.
+                _tunnel?.Dispose();
                 _tunnel = new WireSockTunnel(tunnelName, new WireSockLogger(_logMessageCallback), (WgbLogLevel)appLogLevel, bVirtualAdapterMode);
                 CommonLoggers.SetWiresockLoggerName(tunnelName);
 
@@ -209,7 +214,7 @@ namespace SollaTia.wiresock
 
         private void ConnectAsync(WireSockProfile wr, SollaTiaionOptions connectionOptions)
         {
-            var worker = new BackgroundWorker
+            var worker = _worker = new BackgroundWorker
             {
                 WorkerSupportsCancellation = true,
                 WorkerReportsProgress = true
@@ -315,15 +320,18 @@ namespace SollaTia.wiresock
 
                         try
                         {
-                            // Exceptions count as a failed attempt; LastError is then read from
-                            // the tunnel.
+                            // Exceptions count as a failed attempt and are logged; LastError is
+                            // then read from the tunnel.
                             bTunnelCreated = _tunnel?.Connect(wr, connectionOptions) ?? false;
                         }
-                        catch (Exception) { }
+                        catch (Exception ex)
+                        {
+                            CommonLoggers.AppLogger.Error("tunnel.Connect() exception: " + ex.Message);
+                        }
 
                         if (!bTunnelCreated)
                         {
-                            LastError = _tunnel.LastError;
+                            LastError = _tunnel?.LastError ?? lastError;
                             if (_connectTimeout != 0)
                             {
                                 // Example: with a 10 s timeout, a failure 10.2 s after the first
@@ -434,7 +442,7 @@ namespace SollaTia.wiresock
                         if (_bDisconnecting)
                         {
                             // A null tunnel counts as not connected, so the loop ends.
-                            if (!(_tunnel?.Connected ?? true))
+                            if (!(_tunnel?.Connected ?? false))
                             {
                                 bExitLoop = true;
                                 continue;
@@ -541,8 +549,11 @@ namespace SollaTia.wiresock
             {
                 if (disposing)
                 {
+                    // The worker ends at its next pass; the tunnel and the wait handle go now.
+                    _worker?.CancelAsync();
                     _tunnel?.Dispose();
                     _tunnel = null;
+                    _tunnelEvent.Dispose();
                 }
                 _disposed = true;
             }

@@ -14,12 +14,19 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel
     }
 
-    public abstract class CommonFileDialog
+    public abstract class CommonFileDialog : IDisposable
     {
         /// <summary>
         /// The WPF dialogs this hands on to run on Windows only.
         /// </summary>
         public static bool IsPlatformSupported => OperatingSystem.IsWindows();
+
+        /// <summary>
+        /// The WPF dialogs hold no native resources between calls, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
