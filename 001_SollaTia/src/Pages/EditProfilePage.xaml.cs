@@ -62,12 +62,6 @@ namespace SollaTia.Pages
             WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), OnSettingsUpdated);
         }
 
-        // Finalizer to ensure that we don't leak memory
-        ~EditProfilePage()
-        {
-            AppSettings.Default.SettingsUpdated -= OnSettingsUpdated;
-        }
-
         /// <summary>
         /// When object loaded, but is not displayed
         /// </summary>

@@ -51,12 +51,6 @@ namespace SollaTia.Pages
             WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), OnSettingsUpdated);
         }
 
-        // Finalizer to ensure that we don't leak memory
-        ~EditProfilePage1()
-        {
-            AppSettings.Default.SettingsUpdated -= OnSettingsUpdated;
-        }
-
         /// <summary>
         /// Set Edit Mod
         /// </summary>

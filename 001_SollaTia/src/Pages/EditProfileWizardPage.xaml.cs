@@ -53,11 +53,6 @@ namespace SollaTia.Pages
             WeakEventManager<AppSettings, SettingsUpdateEventArgs>.AddHandler(AppSettings.Default, nameof(AppSettings.SettingsUpdated), this.OnSettingsUpdated);
         }
 
-        ~EditProfileWizardPage()
-        {
-            AppSettings.Default.SettingsUpdated -= this.OnSettingsUpdated;
-        }
-
         void OnLoaded(object sender, RoutedEventArgs e)
         {
             // The first load caches the view model from DataContext; later loads put it back,

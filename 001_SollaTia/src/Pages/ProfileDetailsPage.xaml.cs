@@ -32,15 +32,6 @@ public partial class ProfileDetailsPage : Page
         base.Loaded += OnLoaded;
     }
 
-    /// <summary>
-    /// Runs on the finalizer thread once the page is unreachable, so it touches nothing of the
-    /// page's own, which belongs to the UI thread.
-    /// </summary>
-    ~ProfileDetailsPage()
-    {
-        AppSettings.Default.SettingsUpdated -= OnSettingsUpdated;
-    }
-
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         if (DataContext is ProfileDetailsView model)

@@ -29,20 +29,13 @@ namespace SollaTia.ViewModel
         {
             var app = WireSockAppManager.Current;
             // Weak subscriptions to the app-wide manager, so the manager does not keep this
-            // instance reachable and the finalizer can run.
+            // instance reachable; they need no removal.
             WeakEventManager<WireSockAppManager, ConnectionStateEventArgs>.AddHandler(app, nameof(app.ConnectionStateChanged), OnConnectionStateChanged);
             WeakEventManager<WireSockAppManager, ActiveProfileEventArgs>.AddHandler(app, nameof(app.ActiveProfileChanged), OnActiveProfileChanged);
 
             // Computed here with no profile yet, so only the global flags decide the first values.
             _bUseGlobalSplitTunneling = UseGlobalSplitTunneling();
             _bUseGlobalDpiProtection = UseGlobalDpiProtection();
-        }
-
-        ~ProfileDetailsView()
-        {
-            var app = WireSockAppManager.Current;
-            app.ConnectionStateChanged -= OnConnectionStateChanged;
-            app.ActiveProfileChanged -= OnActiveProfileChanged;
         }
 
         /// <summary>
