@@ -832,7 +832,6 @@ namespace SollaTia.ViewModel
                 return;
             }
 
-            WireSockAppManager wireSockAppManager = WireSockAppManager.Current;
             _wireSockStatistics = WireSockAppManager.Current.WireSockManager.TunnelStatistics;
             if (_wireSockStatistics != null)
             {
