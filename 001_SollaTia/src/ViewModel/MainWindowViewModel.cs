@@ -455,8 +455,7 @@ namespace SollaTia.ViewModel
                 }
 
                 _connectionError = value;
-                var err = new WireSockError(_connectionError);
-                ConnectionErrorText = err.ErrorMessage;
+                ConnectionErrorText = new WireSockError(_connectionError).ErrorMessage;
                 NotifyPropertyChanged(nameof(ConnectionErrorText));
                 NotifyPropertyChanged(nameof(IsConnectionErrorVisible));
                 HandshakeStatusText = string.Empty;
