@@ -401,7 +401,7 @@ namespace SollaTia.ViewModel
                 // Otherwise the profile status is shown.
                 if (AppSettings.Default.EnableSplitTunnelingGlobally)
                 {
-                    bool profileOverride = true;
+                    bool useGlobalSettings = true;
                     bool globalSplitTunnelingSet = !string.IsNullOrEmpty(AppSettings.Default.AllowedApps) ||
                                                    !string.IsNullOrEmpty(AppSettings.Default.DisallowedApps) ||
                                                    !string.IsNullOrEmpty(AppSettings.Default.DisallowedIPs) ||
@@ -409,10 +409,10 @@ namespace SollaTia.ViewModel
 
                     if (!AppSettings.Default.OverrideSplitTunnelingSettings)
                     {
-                        profileOverride = !profileSplitTunnelingSet;
+                        useGlobalSettings = !profileSplitTunnelingSet;
                     }
 
-                    if (profileOverride)
+                    if (useGlobalSettings)
                     {
                         return globalSplitTunnelingSet == false ? Resources.xstrSplitTunnelingDisabledGlobally : Resources.xstrSplitTunnelingEnabledGlobally;
                     }
