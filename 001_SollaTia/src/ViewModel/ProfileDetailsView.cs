@@ -105,7 +105,7 @@ namespace SollaTia.ViewModel
         {
             if (AppSettings.Default.EnableSplitTunnelingGlobally)
             {
-                var bGlobalHasSplitTunnelingSetting = true;
+                var useGlobalSettings = true;
 
                 // Check if currently displayed profile has no special settings
                 // override the global settings
@@ -116,10 +116,10 @@ namespace SollaTia.ViewModel
                       string.IsNullOrEmpty(_wrProfile?.DisallowedIPs) && 
                       WireSockConfigValidator.IsDefaultAllowedIps(_wrProfile?.AllowedIPs)))
                 {
-                    bGlobalHasSplitTunnelingSetting = false;
+                    useGlobalSettings = false;
                 }
 
-                if (bGlobalHasSplitTunnelingSetting)
+                if (useGlobalSettings)
                 {
                     return true; // yes, use global settings
                 }
