@@ -482,7 +482,7 @@ namespace SollaTia.ViewModel
                 if (AppSettings.Default.EnableSplitTunnelingGlobally)
                 {
                     // Check if there are explicit global settings that would be used
-                    var globalSettings = !(string.IsNullOrEmpty(AppSettings.Default.AllowedApps) &&
+                    var globalHasExplicitSettings = !(string.IsNullOrEmpty(AppSettings.Default.AllowedApps) &&
                                            string.IsNullOrEmpty(AppSettings.Default.DisallowedApps) &&
                                            string.IsNullOrEmpty(AppSettings.Default.DisallowedIPs) &&
                                            WireSockConfigValidator.IsDefaultAllowedIps(AppSettings.Default.AllowedIPs));
@@ -494,7 +494,7 @@ namespace SollaTia.ViewModel
 
                     if (shouldUseGlobal)
                     {
-                        return globalSettings ? Resources.xstrOn : Resources.xstrOff;
+                        return globalHasExplicitSettings ? Resources.xstrOn : Resources.xstrOff;
                     }
                 }
 
