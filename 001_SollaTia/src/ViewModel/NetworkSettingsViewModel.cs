@@ -39,7 +39,7 @@ namespace SollaTia.ViewModel
     {
         /// <summary>
         /// Debounce timer for Id. It fires one second after the last valid edit and runs once per
-        /// burst, because ViewUpdateHandler stops it.
+        /// burst, because SaveIdTimerHandler stops it.
         /// </summary>
         private readonly DispatcherTimer _updateTimer = new DispatcherTimer();
         private bool _virtualAdapterMode;
@@ -171,7 +171,7 @@ namespace SollaTia.ViewModel
                 Id = _listMaskingDomains[0];
             }
 
-            _updateTimer.Tick += ViewUpdateHandler;
+            _updateTimer.Tick += SaveIdTimerHandler;
             _updateTimer.Interval = new TimeSpan(0, 0, 0, 1); 
 
             // These app-wide events hold a reference to this view model until Dispose detaches
@@ -240,7 +240,7 @@ namespace SollaTia.ViewModel
         /// only when Id differs from the stored value, or when a non-empty Id has no Ip yet; in
         /// that case Ip is filled with a fixed value, which also forces the save.
         /// </summary>
-        private void ViewUpdateHandler(object sender, EventArgs e)
+        private void SaveIdTimerHandler(object sender, EventArgs e)
         {
             bool isDomainChanged = false;
             _updateTimer.Stop();
