@@ -1353,9 +1353,9 @@ namespace SollaTia.ViewModel
                 return false;
             }
 
-            string fieldIsValidName = "IsValid" + propertyName;
+            string isValidPropertyName = "IsValid" + propertyName;
 
-            var property = this.GetType().GetProperty(fieldIsValidName);
+            var property = this.GetType().GetProperty(isValidPropertyName);
             if (property != null)
             {
                 object value = property.GetValue(this, null);
