@@ -15,7 +15,7 @@ namespace SollaTia.Pages
     {
         private ProfilesPage _parent;
         private readonly WireSockProfileView _wireSockProfileView;
-        private readonly EditProfilePage1 _editPage;
+        private readonly EditProfileFramePage _editPage;
 
         /// <summary>
         /// Shares the same profile view with the inner edit page and the toolbar bindings.
@@ -29,7 +29,7 @@ namespace SollaTia.Pages
 
             DataContext = wireSockProfileView;
 
-            _editPage = new EditProfilePage1(ref wireSockProfileView);
+            _editPage = new EditProfileFramePage(ref wireSockProfileView);
             NavigateEditFrame.Navigate(_editPage);
 
             // Matches the toolbar height to the parent page passed in.

@@ -11,13 +11,13 @@ using System.Windows.Media;
 namespace SollaTia.Pages
 {
     /// <summary>
-    /// Interaction logic for EditProfilePage1.xaml
+    /// Interaction logic for EditProfileFramePage.xaml
     /// </summary>
-    public partial class EditProfilePage1
+    public partial class EditProfileFramePage
     {
         private readonly WireSockProfileView _wireSockProfileView;
 
-        public EditProfilePage1(ref WireSockProfileView wireSockProfileView)
+        public EditProfileFramePage(ref WireSockProfileView wireSockProfileView)
         {
             _wireSockProfileView = wireSockProfileView;
 
