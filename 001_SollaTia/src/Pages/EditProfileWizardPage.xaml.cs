@@ -220,8 +220,6 @@ namespace SollaTia.Pages
 
         private void OnCultureChanged(string culture)
         {
-            var originalFlowDirection = this.FlowDirection;
-
             switch (culture)
             {
                 // Persian, Arabic, Urdu
