@@ -87,12 +87,12 @@ public class AppThemeConverter : IValueConverter {
     }
 
     public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture) {
-        var val = 0;
+        var index = 0;
         if (value != null) {
-            val = (int)value;
+            index = (int)value;
         }
 
-        return val switch {
+        return index switch {
             0 => "Light",
             1 => "Dark",
             2 => "System",
@@ -120,12 +120,12 @@ public class AppUpdateScheduleConverter : IValueConverter {
 
     public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture) {
         // Starts at -1 so that a null position maps to Never rather than to a real schedule.
-        var arg = -1;
+        var index = -1;
         if (value != null) {
-            arg = (int)value;
+            index = (int)value;
         }
 
-        return arg switch {
+        return index switch {
             0 => UpdateSchedule.Never,
             1 => UpdateSchedule.Daily,
             2 => UpdateSchedule.Weekly,
@@ -176,12 +176,12 @@ public class AppLogLevelConverter : IValueConverter {
     /// position 0, which ConvertBack turns into -1.
     /// </summary>
     public object Convert(object? value, Type targetType, object parameter, CultureInfo culture) {
-        var arg = -1;
+        var level = -1;
         if (value != null) {
-            arg = (int)value;
+            level = (int)value;
         }
 
-        return arg switch {
+        return level switch {
             0 =>
                 1,
             1 =>
@@ -201,12 +201,12 @@ public class AppLogLevelConverter : IValueConverter {
     /// Must mirror Convert. For example, position 5 gives level 255 and level 255 gives position 5.
     /// </summary>
     public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture) {
-        var num = -1;
+        var index = -1;
         if (value != null) {
-            num = (int)value;
+            index = (int)value;
         }
 
-        return num switch {
+        return index switch {
             0 =>
                 -1,
             1 =>

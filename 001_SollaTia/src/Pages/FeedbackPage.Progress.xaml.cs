@@ -16,12 +16,12 @@ namespace SollaTia.Pages
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // A null value is treated as no progress, which shows as an empty string.
-            var val = FeedbackProgress.FeedbackProgressNone;
+            var progress = FeedbackProgress.FeedbackProgressNone;
             if (value != null)
             {
-                val = (FeedbackProgress)value;
+                progress = (FeedbackProgress)value;
             }
-            switch (val)
+            switch (progress)
             {
                 case FeedbackProgress.FeedbackProgressNone:
                     return string.Empty;

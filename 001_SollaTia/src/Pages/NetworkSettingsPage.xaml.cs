@@ -18,15 +18,15 @@ namespace SollaTia.Pages
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // A null value is treated as zero seconds, which selects the first entry.
-            UInt32 val = 0;
+            UInt32 seconds = 0;
             if (value != null)
             {
-                val = (UInt32)value;
+                seconds = (UInt32)value;
             }
 
             // Values are rounded up to the next step, for example 15 seconds selects index 2 (30
             // seconds) and 45 selects index 3 (60 seconds).
-            switch (val)
+            switch (seconds)
             {
                 case 0:
                     return 0;
@@ -50,13 +50,13 @@ namespace SollaTia.Pages
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // A null index, such as when no item is selected, is written back as zero seconds.
-            int val = 0;
+            int index = 0;
             if (value != null)
             {
-                val = (int)value;
+                index = (int)value;
             }
 
-            switch (val)
+            switch (index)
             {
                 case 0:
                     return 0u;

@@ -19,13 +19,13 @@ namespace SollaTia.Pages
         {
 
             // A null value counts as None, which shows as an empty string.
-            var v = WireSockProfileStatus.None;
+            var status = WireSockProfileStatus.None;
             if (value != null)
             {
-                v = (WireSockProfileStatus)value;
+                status = (WireSockProfileStatus)value;
             }
 
-            switch (v)
+            switch (status)
             {
                 case WireSockProfileStatus.Inactive:
                     return Properties.Resources.xstrInactive;
