@@ -47,9 +47,9 @@ namespace SollaTia.Pages
         private void OnUnloaded(object? sender, RoutedEventArgs e)
         {
             this.Unloaded -= OnUnloaded;
-            if (this.DataContext is FeedbackManagerViewModel oldLogsViewModel)
+            if (this.DataContext is FeedbackManagerViewModel viewModel)
             {
-                oldLogsViewModel.Dispose();
+                viewModel.Dispose();
             }
         }
     }
