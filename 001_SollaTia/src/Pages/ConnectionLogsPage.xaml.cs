@@ -24,11 +24,11 @@ namespace SollaTia.Pages
 
             if (DataContext is LogsPageViewModel viewModel)
             {
-                viewModel.OnLogsNotifyCollectionChanged += NotifyCollectionChangedEventHandler;
+                viewModel.OnLogsNotifyCollectionChanged += OnLogsCollectionChanged;
             }
         }
 
-        private void NotifyCollectionChangedEventHandler(object? sender)
+        private void OnLogsCollectionChanged(object? sender)
         {
             // Scrolls only when auto-scroll is enabled, the page is shown and there is at least
             // one item.
