@@ -62,8 +62,7 @@ namespace SollaTia.Pages
             // PreviewTextInput fires before the text is inserted, so marking it handled drops the
             // whole composition if any character is blocked. Pasted text does not raise this
             // event, so a pasted name can still hold these characters.
-            int intIndex = e.Text.IndexOfAny(arrInvalidFileNameChars);
-            e.Handled = intIndex != -1;
+            e.Handled = e.Text.IndexOfAny(arrInvalidFileNameChars) != -1;
         }
     }
 }
