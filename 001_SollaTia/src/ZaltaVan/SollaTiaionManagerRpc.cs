@@ -256,11 +256,11 @@ public class SollaTiaionManagerRpc : IDisposable
 
                         case AsyncCommand.Disconnect:
 
-                            string profileName2 = cmd.Argument1;
-                            string reconnectProfile2 = cmd.Argument2;
+                            string disconnectProfile = cmd.Argument1;
+                            string reconnectProfile = cmd.Argument2;
                             try
                             {
-                                await _zaltaVanRpcClient.DisconnectAsync(profileName2, reconnectProfile2).ConfigureAwait(false);
+                                await _zaltaVanRpcClient.DisconnectAsync(disconnectProfile, reconnectProfile).ConfigureAwait(false);
                             }
                             // A failed disconnect turns Disconnecting, which would ignore a tunnel
                             // still Connected, into Failed, so the next poll reports the service's
