@@ -124,8 +124,8 @@ namespace SollaTia.ZaltaVan
                         {
                             // Each entry's writer is disposed at the end of its loop pass, so the
                             // entry is flushed before the next one is created.
-                            ZipArchiveEntry zaEntree = archive.CreateEntry(profileName + ".conf");
-                            using StreamWriter writer = new StreamWriter(zaEntree.Open());
+                            ZipArchiveEntry entry = archive.CreateEntry(profileName + ".conf");
+                            using StreamWriter writer = new StreamWriter(entry.Open());
                             var profileBody = _wireSockRpcAppClient.ExportProfile(profileName);
                             if (string.IsNullOrEmpty(profileBody))
                             {
