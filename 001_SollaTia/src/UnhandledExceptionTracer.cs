@@ -497,7 +497,7 @@ namespace SollaTia
         {
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             // App.Current must already exist when this runs, or the dereference throws.
-            SollaTia.App.Current.DispatcherUnhandledException += CurrentDomain_DispatcherUnhandledException;
+            SollaTia.App.Current.DispatcherUnhandledException += App_DispatcherUnhandledException;
             TaskScheduler.UnobservedTaskException += (object sender, UnobservedTaskExceptionEventArgs args) =>
             {
                 AppLogger.Error($"Unobserved task exception: {args.Exception}");
@@ -511,7 +511,7 @@ namespace SollaTia
         /// Suppression works by setting Handled, which lets the dispatcher keep pumping; when no
         /// filter matches, Handled stays false and WPF's default handling follows.
         /// </summary>
-        private static void CurrentDomain_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs args)
+        private static void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs args)
         {
             // Captures the handler's own call stack, which differs from the exception's stack, for
             // the log.
