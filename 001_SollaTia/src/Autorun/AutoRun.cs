@@ -52,8 +52,8 @@ namespace SollaTia.Autorun
                 // Win32_ComputerSystem.UserName is the user logged on at the console, not the
                 // account this process runs under. If the query returns no rows, First() throws
                 // and the catch below handles it.
-                using var processQuery = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-                using var computerSystems = processQuery.Get();
+                using var computerSystemQuery = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                using var computerSystems = computerSystemQuery.Get();
                 string userName = (string)computerSystems.Cast<ManagementBaseObject>().First()["UserName"];
                 using (var taskService = new TaskService())
                 {
