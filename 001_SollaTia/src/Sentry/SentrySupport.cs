@@ -45,8 +45,8 @@ public static class SentrySupport {
             o.SetBeforeSendTransaction((sentryTransaction, hint) => IsEnabled ? sentryTransaction : null);
         });
 
-        AppDomain.CurrentDomain.UnhandledException += (s, ex) => {
-            if (ex.ExceptionObject is not Exception exception)
+        AppDomain.CurrentDomain.UnhandledException += (s, args) => {
+            if (args.ExceptionObject is not Exception exception)
                 return;
             exception.AttachToCurrentScope();
             SentrySdk.CaptureException(exception);
@@ -55,12 +55,12 @@ public static class SentrySupport {
             SentrySdk.Flush(TimeSpan.FromSeconds(2));
         };
 
-        TaskScheduler.UnobservedTaskException += (s, ex) => {
-            ex.Exception.AttachToCurrentScope();
-            SentrySdk.CaptureException(ex.Exception);
+        TaskScheduler.UnobservedTaskException += (s, args) => {
+            args.Exception.AttachToCurrentScope();
+            SentrySdk.CaptureException(args.Exception);
             // Marking the exception observed stops the runtime's default escalation policy for it
             // after it has been captured.
-            ex.SetObserved(); // mark as handled
+            args.SetObserved(); // mark as handled
         };
 
         // Set last so ReleaseSentry only closes the SDK once Init has finished.
