@@ -149,7 +149,7 @@ namespace SollaTia
                 _lastUpdateCheck = config.LastUpdateCheck.ToDateTime().ToLocalTime();
                 // The number is cast straight to the enum without a range check, so an unknown
                 // schedule value is kept as it is.
-                _updateCheckSchedule = (UpdateSchedule)(int)config.UpdateCheckSchedule;
+                _updateCheckSchedule = (UpdateSchedule)config.UpdateCheckSchedule;
 
                 EnableJunkPackets = config.EnableJunkPackets;
                 OverrideJunkPacketsSettings = config.OverrideJunkPacketsSettings;
