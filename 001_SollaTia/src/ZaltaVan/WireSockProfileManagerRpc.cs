@@ -94,8 +94,7 @@ namespace SollaTia.ZaltaVan
                 ProfileName = profileName
             };
             w.LoadFromString(profileBody);
-            var path = GetProfilePath(profileName);
-            w.SaveToFile(path);
+            w.SaveToFile(GetProfilePath(profileName));
         }
 
 
