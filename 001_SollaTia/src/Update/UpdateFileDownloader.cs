@@ -67,7 +67,7 @@ namespace SollaTia.Update
             {
                 try
                 {
-                    var task = GetAsyncAsyncInternal(ConstructJsonUrl(_url), _fileStream, progress, _timeout);
+                    var task = DownloadFileAsync(ConstructDownloadUrl(_url), _fileStream, progress, _timeout);
                     // Blocking is acceptable here because this runs on the worker's thread, not
                     // the caller's.
                     task.Wait();
@@ -137,7 +137,7 @@ namespace SollaTia.Update
             backgroundWorker.RunWorkerAsync();
         }
 
-        private async Task<HttpResponseMessage> GetAsyncAsyncInternal(string url, FileStream fileStream, Progress<ICopyProgress> progress, int timeout)
+        private async Task<HttpResponseMessage> DownloadFileAsync(string url, FileStream fileStream, Progress<ICopyProgress> progress, int timeout)
         {
             using var httpClient = new HttpClient();
             // The timeout is in seconds, so the default of 600 cancels the request after ten
@@ -163,7 +163,7 @@ namespace SollaTia.Update
             }
         }
 
-        private static string ConstructJsonUrl(string url)
+        private static string ConstructDownloadUrl(string url)
         {
             string reqUrl = url;
             // The url must already contain a query string, because every parameter here is
