@@ -726,9 +726,9 @@ namespace SollaTia.Update
 
         /// <summary>
         /// Returns true only when the file exists, is signed, carries a FileVersion, and that
-        /// version equals currentVersion under CompareToEx.
+        /// version equals expectedVersion under CompareToEx.
         /// </summary>
-        public static bool IsLocalUpdateAvailable(Version currentVersion, string updateDirectory)
+        public static bool IsLocalUpdateAvailable(Version expectedVersion, string updateDirectory)
         {
             // Must stay equal to the name built in GetTempFileName.
             const string updateFileName = "wiresock-secure-connect.exe";
@@ -739,7 +739,7 @@ namespace SollaTia.Update
                 if (fileVersionStr != null)
                 {
                     Version fileVersion = new Version(fileVersionStr);
-                    if (fileVersion.CompareToEx(currentVersion) == 0)
+                    if (fileVersion.CompareToEx(expectedVersion) == 0)
                     {
                         return true;
                     }
