@@ -546,8 +546,8 @@ namespace SollaTia.Update
 
             // A file with no FileVersion makes new Version(null) throw ArgumentNullException, so
             // the download is rejected like any other mismatch.
-            var _version = new Version(FileVersionInfo.GetVersionInfo(_tempUpdateFileName).FileVersion);
-            if (_version.CompareToEx(NewVersion) != 0)
+            var fileVersion = new Version(FileVersionInfo.GetVersionInfo(_tempUpdateFileName).FileVersion);
+            if (fileVersion.CompareToEx(NewVersion) != 0)
             {
                 throw new InvalidOperationException("File version mismatch");
             }
