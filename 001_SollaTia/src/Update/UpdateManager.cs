@@ -505,8 +505,7 @@ namespace SollaTia.Update
             // checksum validation
             if (fileHash != null)
             {
-                string checkSum = GetChecksum(filePath);
-                if (!string.Equals(fileHash, checkSum, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(fileHash, GetChecksum(filePath), StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("File hash mismatch");
                 }
@@ -519,8 +518,7 @@ namespace SollaTia.Update
             }
 
             // certificate validation
-            bool bRes = CertificateUtilities.IsFileSigned(filePath);
-            if (!bRes)
+            if (!CertificateUtilities.IsFileSigned(filePath))
             {
                 throw new InvalidOperationException(Resources.xstrFailedToValidateSignature);
             }
@@ -660,14 +658,13 @@ namespace SollaTia.Update
 
             Logger.CommonLoggers.AppLogger.Info($"Launching update {installerPath} /passive StartApp=1 DisplayMsiUI=0");
 
-            var filename = installerPath;
             // The folder path is quoted so a path with spaces reaches the installer as one
             // argument.
             var args = $"/passive StartApp=1 DisplayMsiUI=0 MyLocalAppDataFolder=\"{ApplicationEx.AppdataFolderPath}\"";
 
             try
             {
-                Process.Start(filename, args);
+                Process.Start(installerPath, args);
                 bSuccess = true;
             }
             catch (Exception ex)
