@@ -80,10 +80,10 @@ internal static class ZipFileWithProgress
         {
             //Get the list with all subdirectory files in the source directory
             var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir));
-            var _list = new DirectoryInfo(root).GetFiles("*", System.IO.SearchOption.AllDirectories);
-            list.AddRange(_list);
+            var dirFiles = new DirectoryInfo(root).GetFiles("*", System.IO.SearchOption.AllDirectories);
+            list.AddRange(dirFiles);
             // Each file's entry name starts with its source folder's name, e.g. logs/sub/a.txt.
-            foreach (var f in _list)
+            foreach (var f in dirFiles)
                 entryPaths[f] = Path.GetRelativePath(Path.GetDirectoryName(root), f.FullName).Replace(Path.DirectorySeparatorChar, '/');
         }
 
