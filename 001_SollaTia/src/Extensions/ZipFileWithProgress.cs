@@ -134,8 +134,7 @@ internal static class ZipFileWithProgress
         {
             // A missing path fails here while the list is being built, before the archive file is
             // created.
-            var _list = FileSystem.GetFileInfo(file);
-            list.Add(_list);
+            list.Add(FileSystem.GetFileInfo(file));
         }
 
         //Calculate the files size total
