@@ -6,7 +6,7 @@ using Xunit;
 namespace SollaTia.Tests;
 
 /// <summary>
-/// Job 13 through LicenseManager against the real service; licence records are put into the
+/// Licences through LicenseManager against the real service; licence records are put into the
 /// service's licence folder as files, since its licence server stand-in accepts no key.
 /// </summary>
 [Collection(ServiceTestCollection.Name)]
