@@ -1,6 +1,6 @@
 using NLog;
 
-namespace ZaltaVan.Connect.Service.Nlog;
+namespace ZaltaVan.Connect.Service.NLog;
 
 public static class CommonLoggers
 {
