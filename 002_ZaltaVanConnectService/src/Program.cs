@@ -3,7 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using ZaltaVan.Connect.Service;
-using ZaltaVan.Connect.Service.NLog;
+using ZaltaVan.Connect.Service.Nlog;
 using ZaltaVan.Connect.Service.Rpc;
 using ZaltaVan.Engine;
 

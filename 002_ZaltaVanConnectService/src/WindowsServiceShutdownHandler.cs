@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using ZaltaVan.Connect.Service.NLog;
+using ZaltaVan.Connect.Service.Nlog;
 
 namespace ZaltaVan.Connect.Service;
 

@@ -1,6 +1,6 @@
 using NLog;
 
-namespace ZaltaVan.Connect.Service.NLog;
+namespace ZaltaVan.Connect.Service.Nlog;
 
 public static class CommonLoggers
 {
