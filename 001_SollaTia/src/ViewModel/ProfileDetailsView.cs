@@ -483,9 +483,9 @@ namespace SollaTia.ViewModel
                 {
                     // Check if there are explicit global settings that would be used
                     var globalHasExplicitSettings = !(string.IsNullOrEmpty(AppSettings.Default.AllowedApps) &&
-                                           string.IsNullOrEmpty(AppSettings.Default.DisallowedApps) &&
-                                           string.IsNullOrEmpty(AppSettings.Default.DisallowedIPs) &&
-                                           WireSockConfigValidator.IsDefaultAllowedIps(AppSettings.Default.AllowedIPs));
+                                                      string.IsNullOrEmpty(AppSettings.Default.DisallowedApps) &&
+                                                      string.IsNullOrEmpty(AppSettings.Default.DisallowedIPs) &&
+                                                      WireSockConfigValidator.IsDefaultAllowedIps(AppSettings.Default.AllowedIPs));
 
                     var globalOverridesLocal = AppSettings.Default.OverrideSplitTunnelingSettings;
                     // Global applies when it overrides the profile or when the profile has nothing
