@@ -80,7 +80,7 @@ public sealed class FeedbackTests : IDisposable
     }
 
     [Fact]
-    public void NoDumpFolderMeansNoDumpToAttach() => Assert.Equal(string.Empty, CrashDumpManager.GetFirstDump());
+    public void NoDumpFolderMeansNoDumpToAttach() => Assert.Equal(string.Empty, CrashDumpManager.GetNewestDump());
 
     [Fact]
     public void ArchivesKeepTheirFoldersAndExtractOverOlderFiles()

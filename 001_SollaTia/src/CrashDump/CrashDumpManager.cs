@@ -59,9 +59,9 @@ public static class CrashDumpManager
     }
 
     /// <summary>
-    /// Returns the newest dump despite the name, or an empty string when none exist.
+    /// Returns the newest dump, or an empty string when none exist.
     /// </summary>
-    public static string GetFirstDump()
+    public static string GetNewestDump()
     {
         var retVal = string.Empty;
         // As in CleanupOldDumps, a folder never created holds no dumps.
