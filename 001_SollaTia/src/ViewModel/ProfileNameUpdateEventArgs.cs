@@ -3,7 +3,7 @@ using System;
 namespace SollaTia.ViewModel
 {
     /// <summary>
-    /// Event argument for the firing of the ProfileNameEventHandler
+    /// Event argument for the firing of the ProfileNameUpdateEventHandler
     /// </summary>
     public class ProfileNameUpdateEventArgs : EventArgs
     {
